@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace PelvoDor.App;
+
+public partial class WelcomeStep : UserControl
+{
+    /// <summary>
+    /// Layout only; there is no behaviour beyond loading the markup.
+    /// </summary>
+    public WelcomeStep()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,10 @@
+namespace PelvoDor.Audio;
+
+/// <summary>
+/// Left is the default value, 0.
+/// </summary>
+public enum StereoChannel
+{
+    Left,
+    Right,
+}

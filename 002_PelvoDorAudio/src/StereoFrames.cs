@@ -1,0 +1,6 @@
+namespace PelvoDor.Audio;
+
+/// <summary>
+/// TimeStretcher.Read fits this shape as a method group.
+/// </summary>
+public delegate int StereoFrames(Span<float> interleaved);
