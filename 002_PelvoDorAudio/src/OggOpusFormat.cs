@@ -11,6 +11,3 @@ public enum OggOpusFailure
     NotOggOpus,
     Unsupported,
 }
-
-/// <summary>Receives decoded Ogg/Opus samples in order.</summary>
-public delegate void OggOpusSink(ReadOnlySpan<float> interleaved, int frames);

@@ -99,7 +99,7 @@ public static class RecordingFile
 				File.Move( temporary, destination, overwrite: true );
 			}
 		}
-		catch ( Exception error ) when ( error is IOException or UnauthorizedAccessException or OggOpusException )
+		catch ( Exception error ) when ( error is IOException or UnauthorizedAccessException or OggOpusException or InvalidDataException )
 		{
 			failure = error.Message;
 			// Errors while deleting the partial file are swallowed, so the reported failure stays

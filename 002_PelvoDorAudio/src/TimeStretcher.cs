@@ -277,7 +277,7 @@ public sealed class TimeStretcher
         Span<float> target = samples.AsSpan((int)(start - inputStart), Window);
 
         // A silent target matches every candidate equally, so the search is skipped.
-        if(Dot(target, target) < Silence)
+        if(VectorMath.Dot(target, target) < Silence)
             return center;
 
         // Every start from below to highest, plus a window after the last one.
@@ -332,7 +332,7 @@ public sealed class TimeStretcher
 
     /// <summary>A window's resemblance to the one it continues: an inner product normalised by the candidate's energy.</summary>
     private static float Score(ReadOnlySpan<float> wanted, ReadOnlySpan<float> candidate) =>
-        Dot(wanted, candidate) / MathF.Sqrt(Dot(candidate, candidate) + Silence);
+        VectorMath.Dot(wanted, candidate) / MathF.Sqrt(VectorMath.Dot(candidate, candidate) + Silence);
 
     /// <summary>Sums consecutive groups of <see cref="Coarse"/> samples into <paramref name="destination"/>, returning the count written.</summary>
     private static int Thin(ReadOnlySpan<float> samples, float[] destination)
@@ -348,31 +348,6 @@ public sealed class TimeStretcher
         }
 
         return count;
-    }
-
-    /// <summary>A dot product, vectorised where the hardware allows.</summary>
-    private static float Dot(ReadOnlySpan<float> left, ReadOnlySpan<float> right)
-    {
-        float total = 0;
-        int index = 0;
-
-        if(Vector.IsHardwareAccelerated)
-        {
-            Vector<float> accumulated = Vector<float>.Zero;
-
-            for(; index <= left.Length - Vector<float>.Count; index += Vector<float>.Count)
-                accumulated += new Vector<float>(left.Slice(index)) * new Vector<float>(right.Slice(index));
-
-            // The vector sum adds in a different order from the scalar loop, so results can differ
-            // in the last bits between machines.
-            total = Vector.Sum(accumulated);
-        }
-
-        // Covers what is shorter than a vector, or everything without acceleration.
-        for(; index < left.Length; index += 1)
-            total += left[index] * right[index];
-
-        return total;
     }
 
     /// <summary>Drops input that no later window can reach.</summary>
