@@ -118,7 +118,7 @@ public static class Microphones
             return new WasapiCapture(
                 client,
                 format,
-                Downmix.FirstChannel,
+                Downmix.First,
                 $"microphone ({Name(device)})");
         }
         catch

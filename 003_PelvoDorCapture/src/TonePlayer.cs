@@ -163,4 +163,45 @@ public sealed partial class TonePlayer : IDisposable
         {
         }
     }
+
+    /// <summary>
+    /// Tops the buffer up with what is left to play, each sample on every channel, and silence
+    /// after it.
+    /// </summary>
+    private unsafe void Refill()
+    {
+        this.client.GetCurrentPadding(out var padding);
+
+        var frames = (int)(this.bufferFrames - padding);
+
+        if (frames == 0)
+        {
+            return;
+        }
+
+        var channels = this.format.Channels;
+
+        var block = new float[frames * channels];
+
+        lock (this.queueLock)
+        {
+            for (var frame = 0; frame < frames && this.position < this.samples.Length; frame++)
+            {
+                block.AsSpan(frame * channels, channels).Fill(this.samples[this.position++]);
+
+                if (this.looping && this.position == this.samples.Length)
+                {
+                    this.position = 0;
+                }
+            }
+        }
+
+        byte* data;
+
+        this.renderClient.GetBuffer((uint)frames, &data);
+
+        WaveFormats.Write(block, this.format, data);
+
+        this.renderClient.ReleaseBuffer((uint)frames, 0);
+    }
 }

@@ -99,6 +99,7 @@ public interface IAIServiceSettings
 	string? Preset { get; }
 	string? Server { get; }
 	string? ApiKey { get; }
+	string? Model { get; }
 }
 
 public static class AIServiceSettingsExtensions

@@ -226,8 +226,8 @@ public sealed class AISettings
         {
             return;
         }
-        // Own maps to OnDevice.
-        AIProvider provider = service is AIService.Lanvovex ? AIProvider.Lanvovex : AIProvider.OnDevice;
+        // Own maps to Custom.
+        AIProvider provider = service is AIService.Lanvovex ? AIProvider.Lanvovex : AIProvider.Custom;
         if (transcription.Provider != provider)
         {
             SetTranscription(transcription with { Provider = provider });

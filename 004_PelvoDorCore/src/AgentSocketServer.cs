@@ -35,6 +35,9 @@ public sealed class AgentSocketServer(string name, Func<byte[], Task<byte[]>> ha
     {
         NamedPipeServerStream first;
         CancellationToken stopping;
+        // On Unix the name is the socket's path (AgentSocket.UnixPath), whose folder may not exist yet.
+        if (Path.IsPathRooted(name))
+            Directory.CreateDirectory(Path.GetDirectoryName(name)!);
         using (gate.EnterScope())
         {
             if (listening is not null)

@@ -8,7 +8,7 @@ public enum CalendarDestination
     /// Values are saved through RawValue, so a new case also needs its own entry in RawValue, Title
     /// and AllCases. Without a RawValue entry it would be saved as "otherApp".
     /// </summary>
-    ThisMac, Google, Outlook, Microsoft365, OtherApp
+    ThisMac, Google, Outlook, Microsoft365, OtherApp, None
 }
 
 public static class CalendarDestinationExtensions

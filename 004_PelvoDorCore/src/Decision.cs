@@ -45,7 +45,7 @@ public sealed record Decision(
         {
             // Owners are written as RawValue, not Label, so the exported JSON doesn't depend on
             // the UI language.
-            return JsonText.WithoutNulls<object>(
+            return JsonText.WithoutNulls(
                 ("text", Text),
                 ("comment", Comment),
                 ("proposed_by", ProposedBy?.RawValue()),

@@ -137,5 +137,18 @@ public static partial class LibraryQueries
             .Select(recording => view(recording, snippets))
             .OfType<SearchResult>()
             .ToList();
+
+        // A recording without a transcript hit is kept when its own text holds every word, ignoring
+        // case and accents, as the transcript search does.
+        SearchResult? view(Recording recording, Dictionary<long, string> snippets)
+        {
+            if (snippets.TryGetValue(recording.RowID, out var snippet)) return new SearchResult(recording, snippet);
+            var text = string.Join(" ", [recording.Heading, recording.Notes, recording.SummaryShort,
+                recording.SummaryLong, recording.SourceLabel, .. recording.Tags]);
+            var compare = System.Globalization.CultureInfo.InvariantCulture.CompareInfo;
+            return words.All(word => compare.IndexOf(text, word,
+                System.Globalization.CompareOptions.IgnoreCase | System.Globalization.CompareOptions.IgnoreNonSpace) >= 0)
+                ? new SearchResult(recording, "") : null;
+        }
     }
 }

@@ -70,7 +70,7 @@ public static class ModelList
         {
             // Hints are lowercase, so matching ignores the name's case.
             var id = name.Lowercased();
-            return purpose == AIPurpose.Chat
+            return purpose == AIPurpose.Summary
                 ? !NotForChat.Any(hint => id.Contains(hint, StringComparison.Ordinal))
                 : SpeechHints.Any(hint => id.Contains(hint, StringComparison.Ordinal));
         }).ToList();

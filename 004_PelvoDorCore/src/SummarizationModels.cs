@@ -99,7 +99,7 @@ public sealed class SummaryError : Exception
     /// Each kind has exactly one factory below, and callers branch on Reason rather than on the
     /// message, which is localised or comes from the server.
     /// </summary>
-    public enum Kind { BadServerURL, Server, EmptyAnswer, CutOff, Declined, TrialEnded }
+    public enum Kind { BadServerURL, Server, EmptyAnswer, CutOff, Declined, TrialEnded, ReasoningOutOfContext }
 
     public Kind Reason { get; }
     /// <summary>
@@ -153,6 +153,17 @@ public sealed class SummaryError : Exception
     /// </summary>
     public static SummaryError TrialEnded(string detail) =>
         new(Kind.TrialEnded, detail, detail: detail);
+
+    /// <summary>
+    /// The request did not suit a reasoning model: the server refused one of its parameters (a
+    /// 400, worded as <see cref="Server"/>), or the thinking used up the token cap before the
+    /// answer (worded as <see cref="CutOff"/>). The next, plainer attempt may succeed.
+    /// </summary>
+    public static SummaryError ReasoningOutOfContext(int code = 0, string detail = "") =>
+        new(Kind.ReasoningOutOfContext,
+            code == 0 ? L.T("The summary model stopped before finishing its answer.")
+                : L.T("The summary server answered {0}: {1}", code, detail),
+            code, detail);
 
     public static SummaryError Declined() =>
         new(Kind.Declined,

@@ -70,7 +70,7 @@ public sealed class SummaryClient(SummarySettings settings, AppHttp http, AppVer
                 string answer = await CompleteAsync(attempts[index], cancellation).ConfigureAwait(false);
                 return Parse(answer, recordedAt);
             }
-            catch (SummaryError error) when (index + 1 < attempts.Count && error.Kind == SummaryProblem.ReasoningOutOfContext)
+            catch (SummaryError error) when (index + 1 < attempts.Count && error.Reason == SummaryError.Kind.ReasoningOutOfContext)
             {
                 continue;
             }
@@ -175,13 +175,15 @@ public sealed class SummaryClient(SummarySettings settings, AppHttp http, AppVer
                 throw SummaryError.TrialEnded(detail);
             }
             appVersion.NoteRefusal(reply.Status);
-            throw SummaryError.Server(reply.Status, detail);
+            // A refused parameter leaves the plainer attempts to try.
+            throw reply.Status == 400 ? SummaryError.ReasoningOutOfContext(reply.Status, detail) : SummaryError.Server(reply.Status, detail);
         }
         // A reply that ran out of room is rejected even when it carries text, because a truncated
-        // summary would be passed on as complete.
+        // summary would be passed on as complete. Under the capped, non-reasoning form the
+        // thinking may have used the room, which the reasoning form then has.
         if (WasCutOff(json))
         {
-            throw SummaryError.CutOff();
+            throw body.ContainsKey("temperature") ? SummaryError.ReasoningOutOfContext() : SummaryError.CutOff();
         }
         string? answer = api == AIPresetAPI.Anthropic ? MessagesText(json) : ChatCompletionText(json);
         if (string.IsNullOrEmpty(answer))

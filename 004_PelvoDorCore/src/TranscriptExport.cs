@@ -24,7 +24,7 @@ public sealed record TranscriptExport(
         => $"{Strings.SafeFileName(Recording.Heading)}.{format.FileExtension()}";
 
     private string When => DateText.LongDateShortTime(Recording.StartedAt) + " · " + Recording.DurationText;
-    private string Speaker(TranscriptSegment segment) => Recording.ExportLabel(segment, clean: true);
+    private string Speaker(TranscriptSegment segment) => Recording.ExportLabel(segment, localized: true);
 
     private string PlainText
     {
@@ -92,7 +92,7 @@ public sealed record TranscriptExport(
                 Clock.Text(segment.StartTime), Speaker(segment), segment.Text,
                 Strings.FixedTwoDecimals(segment.StartTime), Strings.FixedTwoDecimals(segment.EndTime)
             });
-            IEnumerable<string> lines = [header, .. rows].Select(row => string.Join(",", row.Select(CsvField)));
+            IEnumerable<string> lines = ((string[][])[header, .. rows]).Select(row => string.Join(",", row.Select(CsvField)));
             // The byte-order mark lets spreadsheet apps detect UTF-8, and rows end in CRLF as CSV
             // readers expect.
             return "\uFEFF" + string.Join("\r\n", lines) + "\r\n";
@@ -117,7 +117,7 @@ public sealed record TranscriptExport(
                 ["started_at"] = DateText.InternetUTC(Recording.StartedAt),
                 ["transcript"] = Segments.Select(segment => new Dictionary<string, object?>
                 {
-                    ["speaker"] = Recording.ExportLabel(segment, clean: false), ["start"] = segment.StartTime,
+                    ["speaker"] = Recording.ExportLabel(segment, localized: false), ["start"] = segment.StartTime,
                     ["end"] = segment.EndTime, ["text"] = segment.Text
                 }).ToList()
             };

@@ -9,7 +9,7 @@ namespace PelvoDor.Core;
 public static class TranscriptFormatExtensions
 {
 	/// <summary>The format a name stands for, or null when it names none.</summary>
-	public static TranscriptFormat? Named(string name)
+	public static TranscriptFormat? Named(this string name)
 	{
 		// Matching is case-insensitive. Every RawValue and FileExtension below is one of these
 		// names, so each turns back into its format.

@@ -40,7 +40,7 @@ public abstract record TrialStatus
         if (trial is not null)
         {
             // A running trial is shown only while the free provider is in use.
-            return service != AIService.Free
+            return service != AIService.Lanvovex
                 ? null
                 : new Running(trial.CallsLeft, trial.Calls);
         }

@@ -1,5 +1,4 @@
 using System.Net.Http;
-using PelvoDor.Core.Ai;
 
 namespace PelvoDor.Core;
 

@@ -1,0 +1,4 @@
+namespace PelvoDor.Core;
+
+/// <summary>The API a preset's server speaks.</summary>
+public enum AIPresetAPI { OpenAICompatible, Anthropic }

@@ -1,0 +1,4 @@
+namespace PelvoDor.Core;
+
+/// <summary>Where a preset's server runs.</summary>
+public enum AIPresetPlace { ThisComputer, Cloud, Anywhere }

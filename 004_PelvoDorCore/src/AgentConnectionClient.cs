@@ -1,0 +1,4 @@
+namespace PelvoDor.Core;
+
+/// <summary>The agent a connection command is written for.</summary>
+public enum AgentConnectionClient { Claude, Codex, Other, Cli }
