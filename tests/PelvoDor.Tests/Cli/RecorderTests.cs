@@ -1,0 +1,165 @@
+using System.Text.Json;
+using PelvoDor.Cli;
+using PelvoDor.Core;
+
+namespace PelvoDor.Tests.Cli;
+
+// The helper's own entry against the app's side: AgentSocketServer, AgentCommands and AgentLibrary
+// over a LibraryStore in a temporary folder. Only the WPF recorder is stood in for.
+public sealed class RecorderTests : IDisposable
+{
+    readonly string folder = Directory.CreateTempSubdirectory("pelvodor-cli-").FullName;
+    readonly InMemorySettingsStore settings = new();
+    readonly AgentSettings permissions;
+    readonly AppDatabase database;
+    readonly LibraryStore library;
+    readonly AgentCommands commands;
+    readonly AgentSocketServer server;
+    // The socket's folder does not exist yet: the server makes it, as under $XDG_RUNTIME_DIR.
+    string Socket => Path.Combine(folder, "run", "pelvodor", "agent.sock");
+
+    public RecorderTests()
+    {
+        database = AppDatabase.Open(Path.Combine(folder, AppDatabase.FileName));
+        var call = database.SaveRecording(new Recording { FileName = "call.opus", Format = "opus", SourceLabel = "Zoom", Title = "Budget call", StartedAt = DateTimeOffset.Parse("2026-09-21T10:00:00Z") });
+        database.SaveRecording(new Recording { FileName = "other.opus", Format = "opus", SourceLabel = "Meet", StartedAt = DateTimeOffset.Parse("2026-09-22T10:00:00Z") });
+        database.SaveTranscript(call.Id!.Value,
+        [
+            new TranscriptSegment { RecordingId = call.Id.Value, Channel = TranscriptChannel.Them, StartTime = 0, EndTime = 2, Text = "The budget is approved." },
+            new TranscriptSegment { RecordingId = call.Id.Value, Channel = TranscriptChannel.Me, StartTime = 2, EndTime = 4, Text = "Then we start Monday." },
+        ], "en", "test");
+        var machine = new Machine();
+        var http = new AppHttp();
+        var version = new AppVersion(machine, null!);
+        library = new LibraryStore(folder, database, new AISettings(settings, new InMemorySecretStore()),
+            new LanvovexAccount(http, version, new InMemorySecretStore(), settings, null!),
+            new AppLanguageSettings(settings, machine), settings, http, version, null!, null!, null!);
+        permissions = new AgentSettings(settings) { IsEnabled = true };
+        commands = new AgentCommands(new Recorder(), new AgentLibrary(library), permissions);
+        server = new AgentSocketServer(Socket, commands.RespondAsync);
+        server.Start();
+    }
+
+    public void Dispose()
+    {
+        server.Stop();
+        library.Dispose();
+        database.Dispose();
+        Directory.Delete(folder, true);
+    }
+
+    static (int Code, string Output, string Error) RunAt(string socket, string input, params string[] args)
+    {
+        var (output, error) = (new StringWriter(), new StringWriter());
+        var code = Program.Run(args, socket, new StringReader(input), output, error);
+        return (code, output.ToString(), error.ToString());
+    }
+
+    (int Code, string Output, string Error) Run(params string[] args) => RunAt(Socket, "", args);
+
+    [Fact]
+    public void StatusReportsTheRecorderAndIsLogged()
+    {
+        var (code, output, _) = Run("status");
+
+        Assert.Equal(0, code);
+        var status = JsonDocument.Parse(output).RootElement;
+        Assert.False(status.GetProperty("recording").GetBoolean());
+        Assert.False(status.GetProperty("permissions").GetProperty("control_recording").GetBoolean());
+        Assert.Equal(("cli", "get_status"), (commands.Activity[0].Client, commands.Activity[0].Command));
+    }
+
+    [Theory]
+    [InlineData("list_recordings", """{"source_label":"zoom"}""", "\"total\" : 1")]
+    [InlineData("get_recording", """{"id":1}""", "The budget is approved.")]
+    [InlineData("search_transcripts", """{"query":"budget"}""", "\"recording_id\" : 1")]
+    [InlineData("export_transcript", """{"id":1,"format":"text"}""", "Then we start Monday.")]
+    public void ReadsTheArchive(string tool, string arguments, string expected)
+    {
+        var (code, output, _) = Run(tool, arguments);
+
+        Assert.Equal(0, code);
+        Assert.Contains(expected, output);
+    }
+
+    [Fact]
+    public void UpdateNeedsTheControlPermission()
+    {
+        var refused = Run("update_recording", """{"id":1,"title":"Renamed"}""");
+        Assert.Equal(1, refused.Code);
+        Assert.StartsWith("Controlling recording is not allowed.", refused.Error);
+
+        permissions.CanControlRecording = true;
+        Assert.Equal(0, Run("update_recording", """{"id":1,"title":"Renamed"}""").Code);
+        Assert.Equal("Renamed", database.Recording(1)!.Title);
+    }
+
+    [Fact]
+    public void ServesOneMcpSession()
+    {
+        string[] session =
+        [
+            """{"jsonrpc":"2.0","id":1,"method":"initialize","params":{"protocolVersion":"2025-03-26","clientInfo":{"name":"claude-code"}}}""",
+            """{"jsonrpc":"2.0","method":"notifications/initialized"}""",
+            """{"jsonrpc":"2.0","id":2,"method":"tools/list"}""",
+            """{"jsonrpc":"2.0","id":3,"method":"tools/call","params":{"name":"get_recording","arguments":{"id":1}}}""",
+            """{"jsonrpc":"2.0","id":4,"method":"tools/call","params":{"name":"stop_recording"}}""",
+            """{"jsonrpc":"2.0","id":5,"method":"tools/call","params":{"name":"delete_everything"}}""",
+            """{"jsonrpc":"2.0","id":6,"method":"resources/list"}""",
+        ];
+
+        var (code, output, _) = RunAt(Socket, string.Join("\n", session), "mcp");
+
+        Assert.Equal(0, code);
+        var replies = output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToList();
+        Assert.Equal([1, 2, 3, 4, 5, 6], replies.Select(reply => reply.GetProperty("id").GetInt32()));
+        Assert.Equal("2025-03-26", replies[0].GetProperty("result").GetProperty("protocolVersion").GetString());
+        Assert.Contains(replies[1].GetProperty("result").GetProperty("tools").EnumerateArray(), tool => tool.GetProperty("name").GetString() == "search_transcripts");
+        var call = replies[2].GetProperty("result");
+        Assert.False(call.GetProperty("isError").GetBoolean());
+        Assert.Contains("The budget is approved.", call.GetProperty("content")[0].GetProperty("text").GetString());
+        Assert.True(replies[3].GetProperty("result").GetProperty("isError").GetBoolean());
+        Assert.Equal(-32602, replies[4].GetProperty("error").GetProperty("code").GetInt32());
+        Assert.Equal(-32601, replies[5].GetProperty("error").GetProperty("code").GetInt32());
+        Assert.Equal("claude-code", commands.Activity[0].Client);
+    }
+
+    [Theory]
+    [InlineData("delete_everything")]
+    [InlineData("get_recording", "{not json")]
+    public void RefusesAnUnknownToolOrUnreadableArguments(params string[] args) =>
+        Assert.Equal(2, Run(args).Code);
+
+    [Fact]
+    public void SaysSoWhenNoAppIsListening()
+    {
+        var (code, _, error) = RunAt(Path.Combine(folder, "nobody.sock"), "", "status");
+
+        Assert.NotEqual(0, code);
+        Assert.Equal(AgentSocketClient.NotAccepting, error.Trim());
+    }
+
+    sealed class Recorder : IAgentRecorder
+    {
+        public bool IsRecording => false;
+        public bool IsBusy => false;
+        public bool AutoRecord { get; set; }
+        public string? AutoStatus => null;
+        public string? Message => null;
+        public string? LastFile => null;
+        public TimeSpan Elapsed => TimeSpan.Zero;
+        public float AppLevel => 0;
+        public float MicLevel => 0;
+        public Task<bool> StartForAgent(string client, string? source) => Task.FromResult(false);
+        public Task StopAsync() => Task.CompletedTask;
+    }
+
+    // What LibraryStore's construction reads of the machine; nothing here is under test.
+    sealed class Machine : IAppInfo, ISystemLanguages
+    {
+        public string Version => "1.0";
+        public string Build => "1";
+        public string Distribution => "test";
+        public IReadOnlyList<string> PreferredLanguages => ["en"];
+    }
+}
