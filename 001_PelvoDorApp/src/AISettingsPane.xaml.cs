@@ -32,6 +32,13 @@ public partial class AISettingsPane
         if (Window.GetWindow(this) is { } owner) ShareSheet.Show(owner, "PelvoDor", Model.Account.InviteLink);
     }
 
+    // Each own-service block carries its OwnServiceViewModel as DataContext.
+    void TestConnection(object sender, RoutedEventArgs e) =>
+        (((FrameworkElement)sender).DataContext as OwnServiceViewModel)?.TestConnection();
+
+    void CommitServer(object sender, RoutedEventArgs e) =>
+        (((FrameworkElement)sender).DataContext as OwnServiceViewModel)?.CommitServer();
+
     void ConfirmDeletion(object sender, RoutedEventArgs e)
     {
         var owner = Window.GetWindow(this);

@@ -24,7 +24,7 @@ public sealed class BannerPresenter
 
     public BannerPresenter() => dismissTimer.Tick += (_, _) => Dismiss();
 
-    public void Show(Banner banner, double seconds)
+    public void Show(Banner banner, double seconds = 8)
     {
         // Stopping first means a fade still running from an earlier Dismiss finds the timer
         // enabled again and does not hide this banner.

@@ -241,7 +241,7 @@ public partial class CallDetailView : UserControl
 		};
 		// IndexOf gives -1 when the remembered destination isn't offered, for example None, and
 		// the clamp then picks the first entry.
-		destination.SelectedIndex = Math.Max(0, destinations.IndexOf(remembered ?? CalendarDestination.CalendarApp));
+		destination.SelectedIndex = Math.Max(0, destinations.IndexOf(remembered ?? CalendarDestination.ThisMac));
 		var title = Field(L.T("Title"));
 		title.Text = agreement.Title;
 		var date = new DatePicker { SelectedDate = start.Date, HorizontalAlignment = HorizontalAlignment.Stretch };
@@ -327,7 +327,7 @@ public partial class CallDetailView : UserControl
 	private static string WindowsTitle(CalendarDestination destination) => destination.Title();
 
 	private static string WindowsExplanation(CalendarDestination destination)
-		=> destination == CalendarDestination.InternetCalendarFile
+		=> destination == CalendarDestination.OtherApp
 			? L.T("Opens the event in the app your computer uses for calendar files.")
 			: destination.Explanation();
 
@@ -517,6 +517,8 @@ public partial class CallDetailView : UserControl
 
 	public void FocusTranscriptSearch()
 	{
+		// The search box lives on the transcript tab.
+		Detail!.Parent.DetailTab = DetailTab.Transcript;
 		TranscriptSearchBox.Focus();
 		TranscriptSearchBox.SelectAll();
 	}

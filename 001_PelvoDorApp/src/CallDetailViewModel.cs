@@ -341,7 +341,7 @@ public sealed class CallDetailViewModel : Observable
         ChangedAll(nameof(HasTranscript), nameof(HasNoTranscript));
     }
 
-    private string SpeakerText(TranscriptSegment segment) => segment.Channel == TranscriptChannel.You
+    private string SpeakerText(TranscriptSegment segment) => segment.Channel == TranscriptChannel.Me
         ? L.T("You")
         : recording.SpeakerLabel(segment, true) ?? L.T("Them");
 
@@ -449,8 +449,8 @@ public sealed class CallDetailViewModel : Observable
 
     private static bool Includes(int filter, ActionItem action) => filter switch
     {
-        1 => action.Owner is Owner.You or Owner.Team,
-        2 => action.Owner is Owner.Them or Owner.Team,
+        1 => action.Owner is Owner.You or Owner.Both,
+        2 => action.Owner is Owner.Them or Owner.Both,
         _ => true
     };
 
@@ -555,7 +555,7 @@ public sealed class CallDetailViewModel : Observable
             string mark = agreement.Kind switch
             {
                 AgreementKind.Meeting => "\uE77B",
-                AgreementKind.Todo => "\uE823",
+                AgreementKind.Deadline => "\uE823",
                 _ => "\uEA8F"
             };
             string? error = agreement.Id is { } id ? library.AgreementErrors.GetValueOrDefault(id) : null;
@@ -677,7 +677,7 @@ public sealed class CallDetailViewModel : Observable
             return;
         }
         if (HasTranscriptDone) owner.Summarize(recording);
-        else owner.Transcribe(recording, summarize: true);
+        else owner.Transcribe(recording, summarizeAfter: true);
     }
 
     public void Redo() => owner.Summarize(recording);

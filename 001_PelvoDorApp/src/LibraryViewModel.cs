@@ -294,8 +294,8 @@ public sealed class LibraryViewModel : Observable
                 AccountDetail = L.T("Sign in for transcripts");
                 AccountDetailIsLink = true;
                 break;
-            case (null, AIService.Custom):
-                AccountTitle = AIServiceExtensions.Label(AIService.Custom);
+            case (null, AIService.Own):
+                AccountTitle = AIServiceExtensions.Label(AIService.Own);
                 string server = library.AI.Transcription.Server;
                 // The server shows as its host only when it parses as an absolute URI with a host.
                 // Anything else is shown as typed.
@@ -324,7 +324,7 @@ public sealed class LibraryViewModel : Observable
     /// <summary>The button shows a letter for a signed-in account.</summary>
     public bool BadgeIsLetter => BadgeLetter.Length > 0;
 
-    public bool BadgeIsServer => !BadgeIsLetter && library.AI.Service == AIService.Custom;
+    public bool BadgeIsServer => !BadgeIsLetter && library.AI.Service == AIService.Own;
     public bool BadgeIsSparkle => !BadgeIsLetter && !BadgeIsServer;
 
     /// <summary>The second line reads as a link, which is what it is when it's where the next click goes.</summary>
@@ -509,7 +509,7 @@ public sealed class LibraryViewModel : Observable
     /// <summary>Summarizes a transcript that already exists.</summary>
     public void Summarize(Recording recording) => library.SummarizeAsync(recording);
 
-    public void CopyTranscript(Recording recording) => Clipboard.SetText(library.TranscriptExport(recording).Render(TranscriptFormat.Plain));
+    public void CopyTranscript(Recording recording) => Clipboard.SetText(library.TranscriptExport(recording).Render(TranscriptFormat.Text));
 
     public void ExportTranscript(Recording recording, TranscriptFormat format)
     {

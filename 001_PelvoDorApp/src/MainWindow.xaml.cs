@@ -50,7 +50,7 @@ public partial class MainWindow : Window
         };
         services.Recorder.PropertyChanged += (_, change) =>
         {
-            if (change.PropertyName == nameof(RecorderController.IsRecording) && services.Recorder.IsRecording)
+            if (change.PropertyName == nameof(RecorderModel.IsRecording) && services.Recorder.IsRecording)
                 HideSettings();
         };
         // When the recording being played is trashed, the player lets go of its file.

@@ -156,7 +156,7 @@ public sealed class OnboardingFlow : Observable, IDisposable
             : L.T("Test recording to be sure");
 
     // The wording of the offer differs for the person who has already been seen and the one who has not.
-    public string AccountLabel => AIService.Account.Label();
+    public string AccountLabel => AIService.Lanvovex.Label();
     public bool OffersTrial => account.OffersTrial;
     public string AccountOffer => OffersTrial
         ? L.T("Free: transcripts and summaries for up to 3 hours of calls a day, in 100 languages. Try your first 3 calls without signing up.")
@@ -233,7 +233,7 @@ public sealed class OnboardingFlow : Observable, IDisposable
         // Any saved service other than Account or Own pre-selects Skip.
         AIChoice = library.AI.Service switch
         {
-            AIService.Account => AIChoice.Account,
+            AIService.Lanvovex => AIChoice.Account,
             AIService.Own => AIChoice.Own,
             _ => AIChoice.Skip,
         };
@@ -368,13 +368,13 @@ public static class OnboardingSetup
         switch (flow.AIChoice)
         {
             case AIChoice.Account:
-                library.AI.Service = AIService.Account;
+                library.AI.Service = AIService.Lanvovex;
                 break;
             case AIChoice.Own:
                 ApplyOwnService(flow, library);
                 break;
             default:
-                library.AI.Service = AIService.None;
+                library.AI.Service = AIService.Off;
                 break;
         }
         model.AutoRecord = flow.AutoRecord;

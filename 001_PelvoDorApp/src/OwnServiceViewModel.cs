@@ -58,7 +58,7 @@ public sealed class OwnServiceViewModel : Observable, IDisposable
         catalog.PropertyChanged += (_, _) => Refresh();
     }
 
-    public string Header => purpose == AIPurpose.Ingestion ? L.T("Transcription (speech-to-text)") : L.T("Summaries (LLM)");
+    public string Header => purpose == AIPurpose.Transcription ? L.T("Transcription (speech-to-text)") : L.T("Summaries (LLM)");
 
     public IReadOnlyList<PopUpEntry> Services { get; }
 
@@ -107,7 +107,7 @@ public sealed class OwnServiceViewModel : Observable, IDisposable
 
     public string KeyPrompt => Preset.KeyPrompt;
 
-    public string ModelLabel => purpose == AIPurpose.Ingestion ? L.T("ASR model") : L.T("LLM model");
+    public string ModelLabel => purpose == AIPurpose.Transcription ? L.T("ASR model") : L.T("LLM model");
 
     public string ModelHint => catalog.Hint;
 
@@ -131,7 +131,7 @@ public sealed class OwnServiceViewModel : Observable, IDisposable
         }
     }
 
-    public string Status => (purpose == AIPurpose.Ingestion ? library.ConnectionStatus : library.SummaryConnectionStatus) ?? "";
+    public string Status => (purpose == AIPurpose.Transcription ? library.ConnectionStatus : library.SummaryConnectionStatus) ?? "";
 
     /// <summary>
     /// Whether this page is the one on screen. The page stays loaded behind the others, so this is what
@@ -156,7 +156,7 @@ public sealed class OwnServiceViewModel : Observable, IDisposable
         }
     }
 
-    private IAIServiceSettings Settings => purpose == AIPurpose.Ingestion ? library.AI.Transcription : library.AI.Summary;
+    private IAIServiceSettings Settings => purpose == AIPurpose.Transcription ? library.AI.Transcription : library.AI.Summary;
 
     private AIPreset Preset => Settings.ServicePreset(purpose);
 
@@ -172,7 +172,7 @@ public sealed class OwnServiceViewModel : Observable, IDisposable
     /// </summary>
     private void Update(string? server = null, string? apiKey = null, string? model = null)
     {
-        if (purpose == AIPurpose.Ingestion)
+        if (purpose == AIPurpose.Transcription)
         {
             var asr = library.AI.Transcription;
             library.AI.Transcription = asr with { Server = server ?? asr.Server, ApiKey = apiKey ?? asr.ApiKey, Model = model ?? asr.Model };
@@ -191,7 +191,7 @@ public sealed class OwnServiceViewModel : Observable, IDisposable
         // same server and key be asked again.
         catalog.Reload();
         LoadModelsIfChanged();
-        if (purpose == AIPurpose.Ingestion) library.CheckConnectionAsync();
+        if (purpose == AIPurpose.Transcription) library.CheckConnectionAsync();
         else library.CheckSummaryConnectionAsync();
     }
 
@@ -284,7 +284,7 @@ public sealed class OwnServiceViewModel : Observable, IDisposable
     {
         // The request uses the listed server rather than the stored one, so an address still being
         // typed is never queried.
-        var settings = purpose == AIPurpose.Ingestion ? library.AI.Transcription with { Server = server } : (IAIServiceSettings)(library.AI.Summary with { Server = server });
+        var settings = purpose == AIPurpose.Transcription ? library.AI.Transcription with { Server = server } : (IAIServiceSettings)(library.AI.Summary with { Server = server });
         var found = await catalog.LoadAsync(settings, purpose, http, appVersion, cancellation);
         // When LoadAsync reports false, the chosen model is left as it is.
         if (!found) return;

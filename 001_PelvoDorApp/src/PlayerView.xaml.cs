@@ -44,8 +44,8 @@ public partial class PlayerView : UserControl
         : $"{rate.ToString("0.##", CultureInfo.CurrentCulture)}×";
 
     public static string ChannelSuffix(ChannelMode mode) => mode switch {
-        ChannelMode.OnlyThem => " · " + L.T("Them"),
-        ChannelMode.OnlyYou => " · " + L.T("You"),
+        ChannelMode.Them => " · " + L.T("Them"),
+        ChannelMode.Me => " · " + L.T("You"),
         _ => ""
     };
 
@@ -122,8 +122,8 @@ public partial class PlayerView : UserControl
         menu.Items.Add(new Separator());
         menu.Items.Add(Heading(L.T("Listen to")));
         menu.Items.Add(Choice(L.T("Both sides"), playing.ChannelMode == ChannelMode.Both, () => playing.ChannelMode = ChannelMode.Both));
-        menu.Items.Add(Choice(L.T("Only them"), playing.ChannelMode == ChannelMode.OnlyThem, () => playing.ChannelMode = ChannelMode.OnlyThem));
-        menu.Items.Add(Choice(L.T("Only you"), playing.ChannelMode == ChannelMode.OnlyYou, () => playing.ChannelMode = ChannelMode.OnlyYou));
+        menu.Items.Add(Choice(L.T("Only them"), playing.ChannelMode == ChannelMode.Them, () => playing.ChannelMode = ChannelMode.Them));
+        menu.Items.Add(Choice(L.T("Only you"), playing.ChannelMode == ChannelMode.Me, () => playing.ChannelMode = ChannelMode.Me));
         menu.IsOpen = true;
     }
 

@@ -12,7 +12,7 @@ public static class RecordingMenu
     {
         // Transcribing and summarizing stay disabled while the AI service is Off.
         var aiConfigured = library.Library.AI.Service != AIService.Off;
-        var hasTranscript = recording.TranscriptStatus == TranscriptStatus.Ready;
+        var hasTranscript = recording.TranscriptStatus == TranscriptStatus.Done;
         var menu = new ContextMenu();
         menu.Items.Add(Item(L.T("Open in Default App"), () => library.Play(recording)));
         menu.Items.Add(Item(L.T("Show in File Explorer"), () => library.Reveal(recording)));

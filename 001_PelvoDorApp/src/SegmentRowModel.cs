@@ -26,7 +26,7 @@ public sealed class SegmentRowModel : Observable
         Speaker = speaker;
         // Only the local channel counts as your own; every other channel is coloured as the other
         // side.
-        IsMe = segment.Channel == TranscriptChannel.Local;
+        IsMe = segment.Channel == TranscriptChannel.Me;
         SpeakerNumber = speakerNumber;
         // A missing name is stored as an empty string, so bindings always receive a string.
         SpeakerName = speakerName ?? "";

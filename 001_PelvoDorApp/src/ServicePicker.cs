@@ -55,14 +55,14 @@ public static class ServicePicker
 			PopUpEntry.Header(L.T("On this PC")),
 		};
 		// Sections are appended in display order: on this PC, then cloud, then local server.
-		entries.AddRange(Items(AIPresetPlace.Local, purposes));
+		entries.AddRange(Items(AIPresetPlace.ThisComputer, purposes));
 		entries.Add(PopUpEntry.Header(L.T("Cloud")));
 		entries.AddRange(Items(AIPresetPlace.Cloud, purposes));
 		// The local-server services sit under this divider instead of a header. The divider and
 		// both headers are added even when their section has no services, so a header can show
 		// with nothing under it.
 		entries.Add(PopUpEntry.Separator);
-		entries.AddRange(Items(AIPresetPlace.LocalServer, purposes));
+		entries.AddRange(Items(AIPresetPlace.Anywhere, purposes));
 		// Returned as a read-only wrapper, so callers cannot add or remove entries.
 		return entries.AsReadOnly();
 	}

@@ -5,9 +5,6 @@ namespace PelvoDor.App;
 
 // The prompt offering the free transcription trial, or signing in once it has ended.
 
-/// <summary>Which part of the prompt the window is showing.</summary>
-public enum TrialPromptPage { Pitch, Languages, SignIn }
-
 /// <summary>The trial prompt: the pitch, the language chooser and the sign-in page.</summary>
 public sealed class TrialPromptViewModel : Observable, IDisposable
 {
@@ -259,7 +256,7 @@ public sealed class TrialPromptViewModel : Observable, IDisposable
             owner.Focus(id);
             // An untranscribed call is transcribed. A transcribed one without a long summary is
             // summarised. Otherwise it is only focused.
-            if (recording.TranscriptStatus != TranscriptStatus.Transcribed)
+            if (recording.TranscriptStatus != TranscriptStatus.Done)
             {
                 owner.Transcribe(recording, true);
             }

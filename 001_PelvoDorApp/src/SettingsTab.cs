@@ -1,7 +1,0 @@
-namespace PelvoDor.App
-{
-    /// <summary>
-    /// General holds the update options described by IUpdateController.
-    /// </summary>
-    public enum SettingsTab { General, AI, Advanced, License }
-}
