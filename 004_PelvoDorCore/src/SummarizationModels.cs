@@ -155,15 +155,11 @@ public sealed class SummaryError : Exception
         new(Kind.TrialEnded, detail, detail: detail);
 
     /// <summary>
-    /// The request did not suit a reasoning model: the server refused one of its parameters (a
-    /// 400, worded as <see cref="Server"/>), or the thinking used up the token cap before the
-    /// answer (worded as <see cref="CutOff"/>). The next, plainer attempt may succeed.
+    /// The server refused one of the request's parameters (a 400, worded as <see cref="Server"/>);
+    /// the next, plainer attempt may succeed.
     /// </summary>
-    public static SummaryError ReasoningOutOfContext(int code = 0, string detail = "") =>
-        new(Kind.ReasoningOutOfContext,
-            code == 0 ? L.T("The summary model stopped before finishing its answer.")
-                : L.T("The summary server answered {0}: {1}", code, detail),
-            code, detail);
+    public static SummaryError ReasoningOutOfContext(int code, string detail) =>
+        new(Kind.ReasoningOutOfContext, L.T("The summary server answered {0}: {1}", code, detail), code, detail);
 
     public static SummaryError Declined() =>
         new(Kind.Declined,

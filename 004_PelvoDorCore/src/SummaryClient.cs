@@ -179,11 +179,10 @@ public sealed class SummaryClient(SummarySettings settings, AppHttp http, AppVer
             throw reply.Status == 400 ? SummaryError.ReasoningOutOfContext(reply.Status, detail) : SummaryError.Server(reply.Status, detail);
         }
         // A reply that ran out of room is rejected even when it carries text, because a truncated
-        // summary would be passed on as complete. Under the capped, non-reasoning form the
-        // thinking may have used the room, which the reasoning form then has.
+        // summary would be passed on as complete.
         if (WasCutOff(json))
         {
-            throw body.ContainsKey("temperature") ? SummaryError.ReasoningOutOfContext() : SummaryError.CutOff();
+            throw SummaryError.CutOff();
         }
         string? answer = api == AIPresetAPI.Anthropic ? MessagesText(json) : ChatCompletionText(json);
         if (string.IsNullOrEmpty(answer))
