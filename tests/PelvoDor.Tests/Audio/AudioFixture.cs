@@ -8,7 +8,7 @@ public abstract class AudioFixture : IDisposable
     protected const int Rate = 48_000;
     protected readonly string Folder = Directory.CreateTempSubdirectory("pelvodor-audio-").FullName;
 
-    public void Dispose() => Directory.Delete(Folder, true);
+    public virtual void Dispose() => Directory.Delete(Folder, true);
 
     protected string PathOf(string name) => Path.Combine(Folder, name);
 

@@ -1,51 +1,36 @@
 using System.Text.Json;
 using PelvoDor.Cli;
 using PelvoDor.Core;
+using PelvoDor.Tests.Core.Library;
 
 namespace PelvoDor.Tests.Cli;
 
 // The helper's own entry against the app's side: AgentSocketServer, AgentCommands and AgentLibrary
-// over a LibraryStore in a temporary folder. Only the WPF recorder is stood in for.
-public sealed class RecorderTests : IDisposable
+// over the library in a temporary folder. Only the WPF recorder is stood in for.
+public sealed class RecorderTests : LibraryFixture
 {
-    readonly string folder = Directory.CreateTempSubdirectory("pelvodor-cli-").FullName;
-    readonly InMemorySettingsStore settings = new();
     readonly AgentSettings permissions;
-    readonly AppDatabase database;
-    readonly LibraryStore library;
     readonly AgentCommands commands;
     readonly AgentSocketServer server;
     // The socket's folder does not exist yet: the server makes it, as under $XDG_RUNTIME_DIR.
-    string Socket => Path.Combine(folder, "run", "pelvodor", "agent.sock");
+    string Socket => PathOf("run/pelvodor/agent.sock");
 
     public RecorderTests()
     {
-        database = AppDatabase.Open(Path.Combine(folder, AppDatabase.FileName));
-        var call = database.SaveRecording(new Recording { FileName = "call.opus", Format = "opus", SourceLabel = "Zoom", Title = "Budget call", StartedAt = DateTimeOffset.Parse("2026-09-21T10:00:00Z") });
-        database.SaveRecording(new Recording { FileName = "other.opus", Format = "opus", SourceLabel = "Meet", StartedAt = DateTimeOffset.Parse("2026-09-22T10:00:00Z") });
-        database.SaveTranscript(call.Id!.Value,
-        [
-            new TranscriptSegment { RecordingId = call.Id.Value, Channel = TranscriptChannel.Them, StartTime = 0, EndTime = 2, Text = "The budget is approved." },
-            new TranscriptSegment { RecordingId = call.Id.Value, Channel = TranscriptChannel.Me, StartTime = 2, EndTime = 4, Text = "Then we start Monday." },
-        ], "en", "test");
-        var machine = new Machine();
-        var http = new AppHttp();
-        var version = new AppVersion(machine, null!);
-        library = new LibraryStore(folder, database, new AISettings(settings, new InMemorySecretStore()),
-            new LanvovexAccount(http, version, new InMemorySecretStore(), settings, null!),
-            new AppLanguageSettings(settings, machine), settings, http, version, null!, null!, null!);
-        permissions = new AgentSettings(settings) { IsEnabled = true };
+        var library = Open();
+        var call = Database.SaveRecording(new Recording { FileName = "call.opus", Format = "opus", SourceLabel = "Zoom", Title = "Budget call", StartedAt = DateTimeOffset.Parse("2026-09-21T10:00:00Z") });
+        Database.SaveRecording(new Recording { FileName = "other.opus", Format = "opus", SourceLabel = "Meet", StartedAt = DateTimeOffset.Parse("2026-09-22T10:00:00Z") });
+        Transcribe(call, (TranscriptChannel.Them, null, 0, 2, "The budget is approved."), (TranscriptChannel.Me, null, 2, 4, "Then we start Monday."));
+        permissions = new AgentSettings(Settings) { IsEnabled = true };
         commands = new AgentCommands(new Recorder(), new AgentLibrary(library), permissions);
         server = new AgentSocketServer(Socket, commands.RespondAsync);
         server.Start();
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
         server.Stop();
-        library.Dispose();
-        database.Dispose();
-        Directory.Delete(folder, true);
+        base.Dispose();
     }
 
     static (int Code, string Output, string Error) RunAt(string socket, string input, params string[] args)
@@ -91,7 +76,7 @@ public sealed class RecorderTests : IDisposable
 
         permissions.CanControlRecording = true;
         Assert.Equal(0, Run("update_recording", """{"id":1,"title":"Renamed"}""").Code);
-        Assert.Equal("Renamed", database.Recording(1)!.Title);
+        Assert.Equal("Renamed", Database.Recording(1)!.Title);
     }
 
     [Fact]
@@ -133,7 +118,7 @@ public sealed class RecorderTests : IDisposable
     [Fact]
     public void SaysSoWhenNoAppIsListening()
     {
-        var (code, _, error) = RunAt(Path.Combine(folder, "nobody.sock"), "", "status");
+        var (code, _, error) = RunAt(PathOf("nobody.sock"), "", "status");
 
         Assert.NotEqual(0, code);
         Assert.Equal(AgentSocketClient.NotAccepting, error.Trim());
@@ -152,14 +137,5 @@ public sealed class RecorderTests : IDisposable
         public float MicLevel => 0;
         public Task<bool> StartForAgent(string client, string? source) => Task.FromResult(false);
         public Task StopAsync() => Task.CompletedTask;
-    }
-
-    // What LibraryStore's construction reads of the machine; nothing here is under test.
-    sealed class Machine : IAppInfo, ISystemLanguages
-    {
-        public string Version => "1.0";
-        public string Build => "1";
-        public string Distribution => "test";
-        public IReadOnlyList<string> PreferredLanguages => ["en"];
     }
 }

@@ -1,4 +1,3 @@
-using PelvoDor.Audio;
 using PelvoDor.Core;
 using PelvoDor.Tests.Audio;
 
@@ -9,7 +8,7 @@ public abstract class AIFixture : AudioFixture, IAsyncLifetime
 {
     protected readonly InMemorySettingsStore Settings = new();
     protected readonly InMemorySecretStore Secrets = new();
-    protected readonly Machine Device = new();
+    protected readonly TestMachine Device = new();
     protected readonly AppDatabase Database = AppDatabase.InMemory();
     protected readonly AIServer Server;
     protected readonly AppHttp Http;
@@ -79,39 +78,9 @@ public abstract class AIFixture : AudioFixture, IAsyncLifetime
     }
 }
 
-// As the app's OpusRecordingAudio: the audio module reads the recordings.
-public sealed class OpusAudio : IRecordingAudio
-{
-    public double? Duration(string file) => OggOpusDecoder.Duration(file);
-
-    public string ExtractChannel(int index, string file)
-    {
-        var destination = Path.Combine(Path.GetTempPath(), $"pelvodor-{Guid.NewGuid():N}-{index}.opus");
-        OggOpusChannels.Extract(file, index, destination);
-        return destination;
-    }
-}
-
 // Waits a thousandth of what is asked, so a job polled every 10 s is polled every 10 ms.
 public sealed class FastTime : TimeProvider
 {
     public override ITimer CreateTimer(TimerCallback callback, object? state, TimeSpan dueTime, TimeSpan period) =>
         System.CreateTimer(callback, state, dueTime == Timeout.InfiniteTimeSpan ? dueTime : dueTime / 1000, period);
-}
-
-public sealed class Machine : IMachineDescription, IHardwareIdentity, IAppInfo, ISystemLanguages, IFileTrash, ILinkOpener
-{
-    public readonly List<string> Opened = [];
-    public string DeviceName => "Test PC";
-    public string? MachineModel => null;
-    public string? ProcessorName => null;
-    public string? OperatingSystem => "Linux";
-    public string? HardwareId => "machine-1";
-    public string Version => "2.0.8";
-    public string Build => "412";
-    public string Distribution => "direct";
-    public IReadOnlyList<string> PreferredLanguages => ["en-US"];
-    public void Trash(string path) => File.Delete(path);
-    public void Open(string link) => Opened.Add(link);
-    public void OpenFile(string path) => Opened.Add(path);
 }

@@ -55,7 +55,7 @@ public sealed class SummaryTests : AIFixture
         Assert.True(saved.SummaryActions![0].Done);
         Assert.Equal(["Anna", "Bea"], saved.Speakers!.Select(speaker => speaker.Name));
         Assert.Equal(AgreementStatus.Added, Assert.Single(library.Agreements(saved)).Status);
-        Assert.StartsWith("https://calendar.google.com/", Assert.Single(Device.Opened));
+        Assert.StartsWith("https://calendar.google.com/", Assert.Single(Device.Links));
     }
 
     // A server that refuses a parameter of the first forms gets the plainer ones in turn.

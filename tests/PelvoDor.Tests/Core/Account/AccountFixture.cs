@@ -47,25 +47,6 @@ public abstract class AccountFixture : IDisposable
             FileName = "call.ogg", StartedAt = DateTimeOffset.UtcNow, Format = "ogg", Duration = 60, SizeBytes = 1000,
         });
         return new LibraryStore(Folder, database, new AISettings(Settings, Secrets), account,
-            new AppLanguageSettings(Settings, Machine), Settings, Http, Version, Machine, Machine, Machine);
+            new AppLanguageSettings(Settings, Machine), Settings, Http, Version, new OpusAudio(), Machine, Machine);
     }
-}
-
-public sealed class TestMachine : IMachineDescription, IHardwareIdentity, IAppInfo, ISystemLanguages,
-    IRecordingAudio, IFileTrash, ILinkOpener
-{
-    public string DeviceName => "Test PC";
-    public string? MachineModel => "Test Model";
-    public string? ProcessorName => "Test CPU";
-    public string? OperatingSystem => "Windows 11";
-    public string? HardwareId => "machine-1";
-    public string Version => "2.0.8";
-    public string Build => "412";
-    public string Distribution => "direct";
-    public IReadOnlyList<string> PreferredLanguages => ["en-US"];
-    public double? Duration(string file) => 60;
-    public string ExtractChannel(int index, string file) => throw new NotSupportedException();
-    public void Trash(string path) => File.Delete(path);
-    public void Open(string link) { }
-    public void OpenFile(string path) { }
 }

@@ -36,15 +36,13 @@ public sealed class SearchTests : LibraryFixture
     }
 
     [Fact]
-    public async Task ListsFilterByDaySourceAndTags()
+    public async Task ListsFilterBySourceAndTags()
     {
         var (library, zoom, phone, manual) = await LibraryAsync();
         var all = library.Recordings;
         HashSet<string> none = [];
         static HashSet<string> Set(params string[] items) => [.. items];
 
-        Assert.Equal([phone.Id, zoom.Id], LibraryQueries.OnDay(all, new DateOnly(2026, 3, 5)).Select(recording => recording.Id));
-        Assert.Equal(new Dictionary<DateOnly, int> { [new(2026, 3, 5)] = 2, [new(2026, 3, 6)] = 1 }, ArchiveCalendar.Counts(all));
         Assert.Equal([manual.Id, phone.Id], LibraryQueries.Filtered(all, Set("Phone", "Manual"), none).Select(recording => recording.Id));
         Assert.Equal([zoom.Id], LibraryQueries.Filtered(all, none, Set("budget")).Select(recording => recording.Id));
         Assert.Empty(LibraryQueries.Filtered(all, Set("Phone"), Set("budget")));

@@ -26,8 +26,8 @@ public sealed class TranslationTests
     static void Choose(string code)
     {
         var settings = new InMemorySettingsStore();
-        new AppLanguageSettings(settings, new TestShell()).Apply(code);
-        L.Use(new AppLanguageSettings(settings, new TestShell()));
+        new AppLanguageSettings(settings, new TestMachine()).Apply(code);
+        L.Use(new AppLanguageSettings(settings, new TestMachine()));
     }
 
     [Fact]
