@@ -630,6 +630,9 @@ public sealed class CallDetailViewModel : Observable
         Changed("ShowsFollowButton");
     }
 
+    /// <summary>Follow is offered while playing and the view has been scrolled away from the spoken line.</summary>
+    public bool ShowsFollowButton => isPlaying && !following;
+
     public void UserScrolled()
     {
         // Scrolling while stopped, or while already not following, changes nothing.

@@ -12,7 +12,7 @@ public sealed class OpusRecordingAudio : IRecordingAudio
     /// <summary>Written to the temporary folder; the caller deletes the file when done with it.</summary>
     public string ExtractChannel(int index, string file)
     {
-        var destination = Path.Combine(Path.GetTempPath(), $"pelvodor-{Guid.NewGuid():N}-{index}.opus");
+        var destination = Path.Combine(Path.GetTempPath(), $"pelvodor-{Guid.NewGuid():N}-{index}.{RecordingFile.FileExtension}");
         OggOpusChannels.Extract(file, index, destination);
         return destination;
     }
