@@ -65,20 +65,7 @@ public sealed partial class TonePlayer : IDisposable
         // In frames, and only meaningful after Initialize.
         this.client.GetBufferSize(out this.bufferFrames);
 
-        var serviceId = typeof(IAudioRenderClient).GUID;
-
-        this.client.GetService(&serviceId, out var service);
-
-        try
-        {
-            // The raw reference from GetService is released once wrapped, so only the wrapper
-            // keeps the object alive.
-            this.renderClient = (IAudioRenderClient)Marshal.GetObjectForIUnknown((nint)service);
-        }
-        finally
-        {
-            Marshal.Release((nint)service);
-        }
+        this.renderClient = WaveFormats.RenderClient(this.client);
     }
 
     public void Start()

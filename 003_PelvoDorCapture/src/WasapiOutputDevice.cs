@@ -60,18 +60,7 @@ public sealed class WasapiOutputDevice : IAudioDevice
 
             this.client.GetBufferSize(out this.bufferFrames);
 
-            var serviceId = typeof(IAudioRenderClient).GUID;
-
-            this.client.GetService(&serviceId, out var service);
-
-            try
-            {
-                this.renderClient = (IAudioRenderClient)Marshal.GetObjectForIUnknown((nint)service);
-            }
-            finally
-            {
-                Marshal.Release((nint)service);
-            }
+            this.renderClient = WaveFormats.RenderClient(this.client);
         }
         catch
         {
