@@ -10,7 +10,7 @@ public sealed class OpusAudio : IRecordingAudio
 
     public string ExtractChannel(int index, string file)
     {
-        var destination = Path.Combine(Path.GetTempPath(), $"pelvodor-{Guid.NewGuid():N}-{index}.opus");
+        var destination = Path.Combine(Path.GetTempPath(), $"pelvodor-{Guid.NewGuid():N}-{index}.{RecordingFile.FileExtension}");
         OggOpusChannels.Extract(file, index, destination);
         return destination;
     }

@@ -31,32 +31,26 @@ public sealed class StereoProcessorTests : AudioFixture
         Assert.InRange(processor.LeftSpeechSeconds, .3, .5);
     }
 
+    // Levelling on, as a recording with balance on: the right side talks quietly while the left talks,
+    // then alone, and ends on a loud burst.
     [Fact]
-    public void LevelerLearnsOnlyFromSpeechHeardAloneAndNeverClips()
+    public void LevellingLearnsOnlyFromASidesOwnSpeechHeardAloneAndNeverClips()
     {
-        var leveler = new Leveler();
-        var quiet = Noise(.01, .01f);
+        var left = Noise(6, .1f, to: 2);
+        var right = Noise(6, .01f, from: 1, seed: 2);
+        for (var i = 6 * Rate - Rate / 10; i < right.Length; i++) right[i] *= 90;
+        var input = (float[])right.Clone();
+        var processor = new StereoProcessor(levelling: true, gate: false);
 
-        // not its own speech alone: nothing is learned and nothing changes
-        for (var i = 0; i < 300; i++)
-        {
-            var block = (float[])quiet.Clone();
-            leveler.Apply(block, learn: false);
-            Assert.Equal(quiet, block);
-        }
+        for (var at = 0; at < left.Length; at += StereoProcessor.BlockSize)
+            processor.Process(left.AsSpan(at, StereoProcessor.BlockSize), right.AsSpan(at, StereoProcessor.BlockSize));
 
-        // its own quiet speech alone is raised
-        var raised = (float[])quiet.Clone();
-        for (var i = 0; i < 300; i++)
-        {
-            raised = (float[])quiet.Clone();
-            leveler.Apply(raised, learn: true);
-        }
-        Assert.True(Rms(raised) > Rms(quiet) + 15);
-
-        // a sudden loud block under that gain stays under full scale
-        var loud = Noise(.01, .9f, seed: 2);
-        leveler.Apply(loud, learn: false);
-        Assert.True(loud.Max(MathF.Abs) < 1);
+        // heard over the other side, its speech teaches nothing and passes unchanged
+        Assert.Equal(input[Rate..(2 * Rate)], right[Rate..(2 * Rate)]);
+        // heard alone, its quiet speech is raised
+        var alone = (5 * Rate)..(6 * Rate - Rate / 10);
+        Assert.True(Rms(right.AsSpan()[alone]) > Rms(input.AsSpan()[alone]) + 15);
+        // the burst under that gain stays under full scale
+        Assert.True(right.Max(MathF.Abs) < 1);
     }
 }

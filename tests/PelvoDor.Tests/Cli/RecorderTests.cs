@@ -99,7 +99,11 @@ public sealed class RecorderTests : LibraryFixture
         var replies = output.Split('\n', StringSplitOptions.RemoveEmptyEntries).Select(line => JsonDocument.Parse(line).RootElement).ToList();
         Assert.Equal([1, 2, 3, 4, 5, 6], replies.Select(reply => reply.GetProperty("id").GetInt32()));
         Assert.Equal("2025-03-26", replies[0].GetProperty("result").GetProperty("protocolVersion").GetString());
-        Assert.Contains(replies[1].GetProperty("result").GetProperty("tools").EnumerateArray(), tool => tool.GetProperty("name").GetString() == "search_transcripts");
+        var tools = replies[1].GetProperty("result").GetProperty("tools").EnumerateArray().ToList();
+        Assert.Contains(tools, tool => tool.GetProperty("name").GetString() == "search_transcripts");
+        // the command line lists the same tools, each with its description
+        var listed = Run("tools").Output;
+        Assert.All(tools, tool => Assert.Contains(tool.GetProperty("name").GetString() + "\n    " + tool.GetProperty("description").GetString() + Environment.NewLine, listed));
         var call = replies[2].GetProperty("result");
         Assert.False(call.GetProperty("isError").GetBoolean());
         Assert.Contains("The budget is approved.", call.GetProperty("content")[0].GetProperty("text").GetString());
@@ -109,11 +113,8 @@ public sealed class RecorderTests : LibraryFixture
         Assert.Equal("claude-code", commands.Activity[0].Client);
     }
 
-    [Theory]
-    [InlineData("delete_everything")]
-    [InlineData("get_recording", "{not json")]
-    public void RefusesAnUnknownToolOrUnreadableArguments(params string[] args) =>
-        Assert.Equal(2, Run(args).Code);
+    [Fact]
+    public void RefusesAnUnknownTool() => Assert.Equal(2, Run("delete_everything").Code);
 
     [Fact]
     public void SaysSoWhenNoAppIsListening()

@@ -27,9 +27,11 @@ public sealed class ErrorTests : AIFixture
         return Open();
     }
 
+    // The words shown for each fault. An unreachable server is shown in the system's own words, which differ
+    // from one system to another: only that an error is shown is checked.
     static string Expected(Fault fault, string garbled) => fault switch
     {
-        Fault.Unreachable => "Connection refused",
+        Fault.Unreachable => "",
         Fault.WrongKey => "Incorrect API key provided.",
         _ => garbled,
     };
@@ -38,7 +40,7 @@ public sealed class ErrorTests : AIFixture
     [InlineData(Fault.Unreachable)]
     [InlineData(Fault.WrongKey)]
     [InlineData(Fault.Garbled)]
-    public async Task Failed_transcription_shows_its_error_and_saves_nothing(Fault fault)
+    public async Task FailedTranscriptionShowsItsErrorAndSavesNothing(Fault fault)
     {
         // Garbled, the first channel is transcribed and the second is not.
         var library = Failing(fault, garbledFrom: 2);
@@ -56,7 +58,7 @@ public sealed class ErrorTests : AIFixture
     [InlineData(Fault.Unreachable)]
     [InlineData(Fault.WrongKey)]
     [InlineData(Fault.Garbled)]
-    public async Task Failed_summary_shows_its_error_and_saves_nothing(Fault fault)
+    public async Task FailedSummaryShowsItsErrorAndSavesNothing(Fault fault)
     {
         var library = Failing(fault);
         var call = Transcribed(library, await CallAsync(library));
@@ -70,7 +72,7 @@ public sealed class ErrorTests : AIFixture
     }
 
     [Fact]
-    public async Task AI_off_refuses_with_its_message()
+    public async Task AIOffRefusesWithItsMessage()
     {
         var library = Open(AIService.Off);
         var call = Transcribed(library, await CallAsync(library));

@@ -5,32 +5,34 @@ namespace PelvoDor.Tests.Core.AI;
 public sealed class SettingsTests : AIFixture
 {
     [Fact]
-    public void Each_preset_keeps_its_own_key()
+    public void EachPresetKeepsItsOwnKey()
     {
         var library = Open();
         library.AI.Transcription = library.AI.Transcription with { ApiKey = "local-key" };
 
-        library.Choose(AIPreset.Named("groq")!, AIPurpose.Transcription);
-        Assert.Equal(("https://api.groq.com/openai/v1", "", "whisper-large-v3-turbo"),
+        var groq = AIPreset.Named("groq")!;
+        library.Choose(groq, AIPurpose.Transcription);
+        Assert.Equal((groq.Server, "", groq.TranscriptionModel),
             (library.AI.Transcription.Server, library.AI.Transcription.ApiKey, library.AI.Transcription.Model));
         library.AI.Transcription = library.AI.Transcription with { ApiKey = "groq-key" };
         library.Choose(AIPreset.Local, AIPurpose.Transcription);
         Assert.Equal((TranscriptionSettings.DefaultServer, "local-key"), (library.AI.Transcription.Server, library.AI.Transcription.ApiKey));
 
         // The same cloud service for both purposes shares its key.
-        library.Choose(AIPreset.Named("openai")!, AIPurpose.Summary);
+        var openai = AIPreset.Named("openai")!;
+        library.Choose(openai, AIPurpose.Summary);
         library.AI.Summary = library.AI.Summary with { ApiKey = "sk-openai" };
-        library.Choose(AIPreset.Named("openai")!, AIPurpose.Transcription);
+        library.Choose(openai, AIPurpose.Transcription);
         Assert.Equal("sk-openai", library.AI.Transcription.ApiKey);
 
         // A restart reads the chosen presets and their keys from the secret store.
         var again = new AISettings(Settings, Secrets);
-        Assert.Equal(("openai", "sk-openai", "gpt-6-luna"), (again.Transcription.Preset, again.Transcription.ApiKey, again.Summary.Model));
+        Assert.Equal(("openai", "sk-openai", openai.SummaryModel), (again.Transcription.Preset, again.Transcription.ApiKey, again.Summary.Model));
         Assert.Equal("groq-key", Secrets.Get(AISettings.KeyAccount("transcription", "groq")));
     }
 
     [Fact]
-    public async Task Connection_check_reads_the_model_list()
+    public async Task ConnectionCheckReadsTheModelList()
     {
         var library = Open();
         library.AI.Summary = library.AI.Summary with { Model = "" };

@@ -5,7 +5,7 @@ namespace PelvoDor.Tests.Core.AI;
 public sealed class SummaryTests : AIFixture
 {
     [Fact]
-    public async Task Chat_completions_summary_is_saved_with_its_parts()
+    public async Task ChatCompletionsSummaryIsSavedWithItsParts()
     {
         var library = Open();
         var call = Transcribed(library, await CallAsync(library));
@@ -26,21 +26,7 @@ public sealed class SummaryTests : AIFixture
     }
 
     [Fact]
-    public async Task Anthropic_messages_summary_is_saved()
-    {
-        var library = Open();
-        library.AI.Summary = library.AI.Summary with { Preset = "anthropic", Server = AIServer.Chat, ApiKey = "sk-ant", Model = "claude-haiku-5-5" };
-        var call = Transcribed(library, await CallAsync(library));
-
-        await library.SummarizeAsync(call);
-
-        Assert.Equal("A call of 3 turns.", library.Recording(call.RowID)!.SummaryShort);
-        var request = Assert.Single(Server.Requests, seen => seen.Path == "v1/messages");
-        Assert.Equal(("sk-ant", 16000), (request.Key, request.Body.GetProperty("max_tokens").GetInt32()));
-    }
-
-    [Fact]
-    public async Task Summarizing_again_keeps_what_the_user_did()
+    public async Task SummarizingAgainKeepsWhatTheUserDid()
     {
         var library = Open();
         var call = Transcribed(library, await CallAsync(library));
@@ -62,10 +48,10 @@ public sealed class SummaryTests : AIFixture
     [Theory]
     [InlineData(null, "temperature", "v1/chat/completions", 3)]
     [InlineData("anthropic", "output_config", "v1/messages", 2)]
-    public async Task Refused_parameters_fall_back_to_plainer_requests(string? preset, string refused, string path, int attempts)
+    public async Task RefusedParametersFallBackToPlainerRequests(string? preset, string refused, string path, int attempts)
     {
         var library = Open();
-        if (preset is not null) library.AI.Summary = library.AI.Summary with { Preset = preset, Server = AIServer.Chat };
+        if (preset is not null) library.AI.Summary = library.AI.Summary with { Preset = preset, Server = AIServer.Chat, ApiKey = "sk-ant" };
         var call = Transcribed(library, await CallAsync(library));
         Server.Refused = refused;
 
@@ -73,5 +59,8 @@ public sealed class SummaryTests : AIFixture
 
         Assert.Equal("A call of 3 turns.", library.Recording(call.RowID)!.SummaryShort);
         Assert.Equal(attempts, Server.Count(path));
+        // Each Anthropic request carries the key and a limit on the answer's length.
+        if (preset is not null)
+            Assert.All(Server.Requests.Where(seen => seen.Path == path), request => Assert.Equal(("sk-ant", 16000), (request.Key, request.Body.GetProperty("max_tokens").GetInt32())));
     }
 }

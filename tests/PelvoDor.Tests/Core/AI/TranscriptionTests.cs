@@ -8,9 +8,11 @@ public sealed class TranscriptionTests : AIFixture
         [.. library.Segments(call).Select(segment => (segment.Channel, Math.Round(segment.StartTime), segment.Speaker))];
 
     [Fact]
-    public async Task Own_server_transcribes_each_channel_and_merges_them_in_time()
+    public async Task OwnServerTranscribesEachChannelMergesThemInTimeAndSummarizes()
     {
         var library = Open();
+        // as the app leaves it: a summary follows each transcript
+        library.AI.AutoSummarize = true;
         var call = await CallAsync(library);
 
         await library.TranscribeAsync(call);
@@ -19,11 +21,12 @@ public sealed class TranscriptionTests : AIFixture
         Assert.Equal((TranscriptStatus.Done, "en", "whisper-1"), (saved.TranscriptStatus, saved.TranscriptLanguage, saved.TranscriptModel));
         Assert.Equal([(TranscriptChannel.Them, 0, null), (TranscriptChannel.Me, 2, null), (TranscriptChannel.Them, 4, null)], Turns(library, saved));
         Assert.Equal(2, Server.Count("v1/audio/transcriptions"));
+        Assert.Equal("A call of 3 turns.", saved.SummaryShort);
         Assert.Empty(library.Transcribing);
     }
 
     [Fact]
-    public async Task Hosted_job_is_submitted_polled_and_its_speakers_kept()
+    public async Task HostedJobIsSubmittedPolledAndItsSpeakersKept()
     {
         var library = Open(AIService.Lanvovex);
         var call = await CallAsync(library);
@@ -42,7 +45,7 @@ public sealed class TranscriptionTests : AIFixture
     }
 
     [Fact]
-    public async Task Trashing_a_call_cancels_its_job_on_the_server()
+    public async Task TrashingACallCancelsItsJobOnTheServer()
     {
         var library = Open(AIService.Lanvovex);
         var call = await CallAsync(library);
@@ -61,7 +64,7 @@ public sealed class TranscriptionTests : AIFixture
     }
 
     [Fact]
-    public async Task Pending_jobs_are_resumed_and_others_marked_interrupted()
+    public async Task PendingJobsAreResumedAndOthersMarkedInterrupted()
     {
         var library = Open(AIService.Lanvovex);
         var call = await CallAsync(library, "call.ogg");

@@ -31,49 +31,25 @@ public sealed class TrialTests : AccountFixture
         Assert.Equal([409, 201], Fake.Requests.Where(seen => seen.Path == "v1/trial").Select(seen => seen.Status));
     }
 
-    [Fact]
-    public async Task AServerWithoutFreeCallsRefusesThem()
+    // Each refusal is passed on and leaves the device without a token; only a busy server keeps the offer,
+    // and only a device that had the free calls sees them ended.
+    [Theory]
+    [InlineData("trial_unavailable")]
+    [InlineData("trial_used")]
+    [InlineData("has_account")]
+    [InlineData("too_many_requests")]
+    public async Task TheServersRefusalsArePassedOn(string code)
     {
-        var account = NewAccount();
-        await account.CheckTrialAsync();
-        Assert.False(account.OffersTrial);
-        Assert.Equal(new TrialStart.Refused("Refused: trial_unavailable"), await account.StartTrialAsync());
-        Assert.Null(account.DeviceToken);
-    }
-
-    [Fact]
-    public async Task FreeCallsAreNotGivenTwiceToOneDevice()
-    {
-        Fake.OffersTrial = true;
-        await NewAccount().StartTrialAsync();
-        var reinstalled = NewAccount(reinstalled: true);
-
-        Assert.IsType<TrialStart.Refused>(await reinstalled.StartTrialAsync());
-        Assert.True(reinstalled.TrialHasEnded);
-        Assert.Null(reinstalled.DeviceToken);
-    }
-
-    [Fact]
-    public async Task ADeviceWithAnAccountGetsNoFreeCalls()
-    {
-        Fake.OffersTrial = true;
-        await SignedInAsync("ada@example.com");
-        var account = NewAccount(reinstalled: true);
-
-        Assert.IsType<TrialStart.Refused>(await account.StartTrialAsync());
-        Assert.False(account.OffersTrial);
-        Assert.Null(account.DeviceToken);
-    }
-
-    [Fact]
-    public async Task ABusyServerRefusesWithoutEndingTheOffer()
-    {
-        (Fake.OffersTrial, Fake.Busy) = (true, true);
-        var account = NewAccount();
+        (Fake.OffersTrial, Fake.Busy) = (code != "trial_unavailable", code == "too_many_requests");
+        if (code == "trial_used") await NewAccount().StartTrialAsync();
+        if (code == "has_account") await SignedInAsync("ada@example.com");
+        var account = NewAccount(reinstalled: code is "trial_used" or "has_account");
         await account.CheckTrialAsync();
 
-        Assert.Equal(new TrialStart.Refused("Refused: too_many_requests"), await account.StartTrialAsync());
-        Assert.True(account.OffersTrial);
+        Assert.Equal(new TrialStart.Refused("Refused: " + code), await account.StartTrialAsync());
+        Assert.Equal(code == "too_many_requests", account.OffersTrial);
+        Assert.Equal(code == "trial_used", account.TrialHasEnded);
+        Assert.Null(account.DeviceToken);
     }
 
     [Fact]

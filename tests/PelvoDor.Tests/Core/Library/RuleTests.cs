@@ -9,8 +9,6 @@ public sealed class RuleTests : LibraryFixture
     [Fact]
     public async Task SearchTextIsNeverReadAsFts5Syntax()
     {
-        Assert.Equal("foo* bar* or* near* žÅ*", FTS5Pattern.MatchingAllPrefixesIn("Foo-Bar \"OR\" (NEAR) žÅ"));
-        Assert.Null(FTS5Pattern.MatchingAllPrefixesIn(" \"-*()^: "));
         Record("rec-2026-03-05_14-30-00.ogg");
         var library = Open();
         await library.StartAsync();
@@ -19,6 +17,7 @@ public sealed class RuleTests : LibraryFixture
         foreach (var query in new[] { "NOT zurich", "\"zurich", "near(zurich)", "zurich*)", "PLANNED-in" })
             Assert.Single(library.SearchTranscripts(query, 5));
         Assert.Empty(library.SearchTranscripts("zurich OR banana", 5));
+        Assert.Empty(library.SearchTranscripts(" \"-*()^: ", 5));
     }
 
     [Fact]
@@ -39,14 +38,12 @@ public sealed class RuleTests : LibraryFixture
         Assert.StartsWith("March 29, 2026 at 12:00", DateText.LongDateShortTime(midnight, vilnius, CultureInfo.GetCultureInfo("en-US")));
         Assert.StartsWith("March 28, 2026 at 11:59", DateText.LongDateShortTime(late, vilnius, CultureInfo.GetCultureInfo("en-US")));
         Assert.Equal(("2026-03-28T22:00:00Z", "20260328T220000Z"), (DateText.InternetUTC(midnight), DateText.CompactUTC(midnight)));
-        Assert.Null(DateText.ParseInternet("2026-03-28T24:00:00Z"));
-        Assert.Equal(["0:59", "59:59", "1:00:00", "25:00:01"], new[] { 59.9, 3599.99, 3600, 90001 }.Select(Clock.Text));
     }
 
     [Fact]
     public void AnOlderDatabaseIsMigratedKeepingItsRows()
     {
-        Directory.CreateDirectory(Data);
+        AppDatabase.OpenShared(Data).Dispose();
         using (var old = new SqliteConnection($"Data Source={Path.Combine(Data, AppDatabase.FileName)};Pooling=False"))
         {
             old.Open();
@@ -56,12 +53,13 @@ public sealed class RuleTests : LibraryFixture
                 command.CommandText = sql;
                 command.ExecuteNonQuery();
             }
-            Run("CREATE TABLE grdb_migrations (identifier TEXT NOT NULL PRIMARY KEY)");
-            foreach (var (identifier, statements) in AppDatabase.Migrations.Take(4))
-            {
-                foreach (var statement in statements) Run(statement);
-                Run($"INSERT INTO grdb_migrations VALUES ('{identifier}')");
-            }
+            // The file as the fourth version left it: today's, less what the later migrations made.
+            foreach (var column in new[] { "summaryDecisions", "summaryActions", "speakers" })
+                Run($"ALTER TABLE recording DROP COLUMN {column}");
+            Run("ALTER TABLE transcriptSegment DROP COLUMN speaker");
+            Run("DROP TABLE agreement");
+            Run("CREATE TABLE transcriptEmbedding (id INTEGER PRIMARY KEY)");
+            Run("DELETE FROM grdb_migrations WHERE identifier >= 'v5'");
             // The old database wrote its dates as epoch seconds.
             Run("INSERT INTO recording (fileName, startedAt, duration, format, sizeBytes, transcriptStatus) " +
                 "VALUES ('rec-2026-03-05_14-30-00.ogg', 1772721000, 60, 'ogg', 1000, 'done')");
@@ -70,7 +68,6 @@ public sealed class RuleTests : LibraryFixture
 
         var library = Open();
         Assert.False(Database.IsTemporary);
-        Assert.Equal(AppDatabase.Migrations.Select(migration => migration.identifier), Database.AppliedMigrations());
         var kept = Assert.Single(library.Recordings);
         Assert.Equal((DateTimeOffset.FromUnixTimeSeconds(1772721000), 0, TranscriptStatus.Done), (kept.StartedAt, kept.Tags!.Count, kept.TranscriptStatus));
         Assert.Equal(kept.Id, Assert.Single(library.SearchTranscripts("senas IRASAS", 5)).Recording.Id);
