@@ -171,7 +171,7 @@ public partial class MainWindow : Window
         if (settings is null)
         {
             settings = new SettingsPage(services);
-            settings.AgentAccessHost.Content = new AgentAccessView { DataContext = services.Agents };
+            settings.AdvancedPane.AgentAccessHost.Content = new AgentAccessView { DataContext = services.Agents };
             // Closing the page only hides the overlay, so the same instance is shown next time.
             settings.Closed += (_, _) => HideSettings();
             SettingsHost.Content = settings;

@@ -34,7 +34,6 @@ public partial class SettingsPage : UserControl
         GeneralPane.Visibility = Shown(SettingsTab.General);
         AIPane.Visibility = Shown(SettingsTab.AI);
         AdvancedPane.Visibility = Shown(SettingsTab.Advanced);
-        AgentAccessHost.Visibility = Shown(SettingsTab.Privacy);
         LicensePane.Visibility = Shown(SettingsTab.License);
     }
 
