@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Windows;
 using System.Windows.Data;
+using PelvoDor.Core;
 
 namespace PelvoDor.App;
 
@@ -62,6 +63,16 @@ public sealed class LevelWidth : IValueConverter
         double db = level > 0 ? 20 * Math.Log10(level) : -100;
         return Math.Clamp((db + 60) / 60, 0, 1) * Full;
     }
+
+    public object ConvertBack(object value, Type targetType, object parameter,
+        CultureInfo culture) => DependencyProperty.UnsetValue;
+}
+
+/// <summary>An amount of Lanvovex credit, written as the rest of the app writes it.</summary>
+public sealed class AsCredit : IValueConverter
+{
+    public object Convert(object value, Type targetType, object parameter, CultureInfo culture) =>
+        value is double amount ? LanvovexAccount.Credit(amount) : "";
 
     public object ConvertBack(object value, Type targetType, object parameter,
         CultureInfo culture) => DependencyProperty.UnsetValue;
