@@ -50,6 +50,7 @@ public sealed class WindowsUpdateController : Observable, IUpdateController
         {
             if (change.PropertyName != nameof(RecorderModel.IsRecording)) return;
             Changed(nameof(RestartWaitsForRecording));
+            // An update found during a recording waits for its end.
             if (!recorder.IsRecording) InstallWhenIdle();
         };
         if (IsEnabled)
@@ -109,8 +110,10 @@ public sealed class WindowsUpdateController : Observable, IUpdateController
 
     private void Look()
     {
+        // The first look comes a minute after start; later ones at the slower pace.
         timer!.Interval = LookEvery;
         if (LastCheck is not { } last || DateTimeOffset.UtcNow - last >= CheckEvery) CheckNow();
+        // Between checks, a look still installs an update that waited for the app to be idle.
         else InstallWhenIdle();
     }
 
@@ -123,9 +126,11 @@ public sealed class WindowsUpdateController : Observable, IUpdateController
         try
         {
             var release = await updates.LatestAsync(IncludesBetas, WindowsAppInfo.Architecture);
+            // Stored even when nothing newer is found, so the next check waits its six hours.
             settings.Set(LastCheckKey, DateTimeOffset.UtcNow.ToUnixTimeSeconds());
             Changed(nameof(LastCheck));
             if (release == null || !updates.IsNewer(release) || !updates.Runs(release) || !release.IsBuiltFor(WindowsAppInfo.Architecture)) return;
+            // The same release found again keeps its download.
             if (Pending?.Release != release) Pending = new PendingUpdate(release);
             if (!Pending.IsReady) Pending = Pending with { Installer = await updates.DownloadAsync(release, folder) };
             InstallWhenIdle();
@@ -168,6 +173,8 @@ public sealed class WindowsUpdateController : Observable, IUpdateController
             return;
         }
         if (Application.Current is not RecorderApplication application || Environment.ProcessPath is not { } program) return;
+        // The installer can't replace the files of a running app, so the script waits for this process
+        // to end; -Wait holds the restart until the installer has finished.
         var script = $"Wait-Process -Id {Environment.ProcessId} -ErrorAction SilentlyContinue; "
                      + $"Start-Process -Wait -FilePath {Quoted(installer)} -ArgumentList '/S'; "
                      + $"Start-Process -FilePath {Quoted(program)} -ArgumentList '{AppLaunch.AfterUpdate}'";
@@ -186,6 +193,9 @@ public sealed class WindowsUpdateController : Observable, IUpdateController
             return;
         }
         log.Write($"update: installing {update.Version} ({update.Release.Build})");
+        // Handed over, so a second call (InstallAsync's, after CheckAsync installed) starts no second installer.
+        Pending = null;
+        // Remembered before quitting, while the window is still shown.
         application.RememberWindowForUpdate();
         application.QuitForUpdate();
     }
