@@ -10,6 +10,7 @@ namespace PelvoDor.App;
 /// <summary>The Windows share sheet, offered text from one of the app's windows.</summary>
 public static class ShareSheet
 {
+    // Each window is connected once; a second handler would fill the same request twice.
     private static readonly HashSet<nint> Prepared = [];
     private static IAppLog log = NoLog.Instance;
     private static (string Title, string Text)? offered;
@@ -26,6 +27,7 @@ public static class ShareSheet
     {
         var handle = new WindowInteropHelper(owner).Handle;
         if (!Connect(handle)) return;
+        // ShowShareUIForWindow takes no data; Windows asks for it afterwards, through Offer.
         offered = (title, text);
         try { DataTransferManagerInterop.ShowShareUIForWindow(handle); }
         catch (Exception failure) when (failure is COMException or InvalidOperationException)
@@ -36,6 +38,7 @@ public static class ShareSheet
 
     private static bool Connect(nint handle)
     {
+        // A window that hasn't been shown yet has no handle.
         if (handle == 0) return false;
         if (Prepared.Contains(handle)) return true;
         try

@@ -30,6 +30,7 @@ public sealed class TrayIcon : INotifier, IDisposable
         this.recorder = recorder;
         this.messages = messages;
         this.updates = updates;
+        // Read at the small icon size the notification area draws, rather than scaled down from a large one.
         using (var stream = System.Windows.Application.GetResourceStream(new Uri("pack://application:,,,/Assets/AppIcon.ico")).Stream)
             idle = new Drawing.Icon(stream, Forms.SystemInformation.SmallIconSize);
         recording = WithDot(idle);
@@ -39,7 +40,10 @@ public sealed class TrayIcon : INotifier, IDisposable
         menu.Items.Add(new Forms.ToolStripSeparator());
         menu.Items.Add(L.T("Quit PelvoDor"), null, (_, _) => quit());
         icon = new Forms.NotifyIcon { Icon = idle, Text = "PelvoDor", ContextMenuStrip = menu };
+        // The right button already opens the menu.
         icon.MouseClick += (_, click) => { if (click.Button == Forms.MouseButtons.Left) showPanel(); };
+        // Cleared before it runs, since the action may show a notification of its own. The events don't
+        // say which notification they are about, so an action lasts only as long as its notification.
         icon.BalloonTipClicked += (_, _) => { var run = opened; opened = null; run?.Invoke(); };
         icon.BalloonTipClosed += (_, _) => opened = null;
         recorder.PropertyChanged += RecorderChanged;
@@ -47,6 +51,7 @@ public sealed class TrayIcon : INotifier, IDisposable
         updates.PropertyChanged += UpdatesChanged;
         ShowState();
         ShowMenuState();
+        // Shown last, so it never appears without its icon and menu.
         icon.Visible = true;
     }
 
@@ -54,6 +59,7 @@ public sealed class TrayIcon : INotifier, IDisposable
     public void Notify(string title, string body, Action? opened = null) => dispatcher.BeginInvoke(() =>
     {
         this.opened = opened;
+        // ShowBalloonTip refuses an empty text, so the title stands in for a missing body.
         icon.ShowBalloonTip(8000, title, body.Length > 0 ? body : title, Forms.ToolTipIcon.None);
     });
 
@@ -94,6 +100,7 @@ public sealed class TrayIcon : INotifier, IDisposable
             graphics.FillEllipse(Drawing.Brushes.Red, bitmap.Width - size, bitmap.Height - size, size, size);
         }
 
+        // FromHandle doesn't own the handle, so it is never freed; made once per run, it stays one handle.
         return Drawing.Icon.FromHandle(bitmap.GetHicon());
     }
 
@@ -102,6 +109,7 @@ public sealed class TrayIcon : INotifier, IDisposable
         recorder.PropertyChanged -= RecorderChanged;
         messages.Changed -= MessagesChanged;
         updates.PropertyChanged -= UpdatesChanged;
+        // Hidden first, or Windows leaves the icon in the notification area until the pointer passes over it.
         icon.Visible = false;
         icon.Dispose();
         menu.Dispose();

@@ -1,5 +1,3 @@
-using System.Numerics;
-
 namespace PelvoDor.Audio;
 
 /// <summary>Changes playback speed without changing pitch.</summary>

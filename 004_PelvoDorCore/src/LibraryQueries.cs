@@ -142,7 +142,10 @@ public static partial class LibraryQueries
         // case and accents, as the transcript search does.
         SearchResult? view(Recording recording, Dictionary<long, string> snippets)
         {
-            if (snippets.TryGetValue(recording.RowID, out var snippet)) return new SearchResult(recording, snippet);
+            if (snippets.TryGetValue(recording.RowID, out var snippet))
+            {
+                return new SearchResult(recording, snippet);
+            }
             var text = string.Join(" ", [recording.Heading, recording.Notes, recording.SummaryShort,
                 recording.SummaryLong, recording.SourceLabel, .. recording.Tags]);
             var compare = System.Globalization.CultureInfo.InvariantCulture.CompareInfo;
