@@ -80,15 +80,25 @@ public sealed class OggOpusEncoder : IDisposable
             throw OggOpusException.Opus("create an encoder", error);
         }
 
-        file = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read, 1 << 16);
-        // Stream serial number, never zero.
-        pages = new OggPageWriter(file, (uint)Random.Shared.Next(1, int.MaxValue));
+        try
+        {
+            file = new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read, 1 << 16);
+            // Stream serial number, never zero.
+            pages = new OggPageWriter(file, (uint)Random.Shared.Next(1, int.MaxValue));
 
-        // Head and tags each go out on a page of their own at granule 0, flushed before any audio.
-        pages.Add(Header(), 0, true, false);
-        pages.WritePendingPages(true);
-        pages.Add(Tags(), 0, false, false);
-        pages.WritePendingPages(true);
+            // Head and tags each go out on a page of their own at granule 0, flushed before any audio.
+            pages.Add(Header(), 0, true, false);
+            pages.WritePendingPages(true);
+            pages.Add(Tags(), 0, false, false);
+            pages.WritePendingPages(true);
+        }
+        catch
+        {
+            // The caller never gets the object, so what was opened is released here.
+            file?.Dispose();
+            encoder.Dispose();
+            throw;
+        }
     }
 
     /// <summary>Appends interleaved samples; their count isn't required to land on a frame

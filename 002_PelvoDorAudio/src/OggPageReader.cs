@@ -115,9 +115,11 @@ internal static class OggPageReader
 				// packet ends.
 				if (continued && packet.Length == 0)
 					skipping = true;
-				// A page that is not a continuation drops a packet left unfinished.
+				// A page that is not a continuation drops a packet left unfinished, and ends any skip.
 				if (!continued && packet.Length > 0)
 					packet.SetLength(0);
+				if (!continued)
+					skipping = false;
 				var finished = new List<byte[]>();
 				int begin = HeaderBytes + segments;
 				for (int i = 0; i < segments; i++)
