@@ -76,7 +76,7 @@ public sealed class LevelBars : FrameworkElement
             var height = double.Max(2, Loudness(visible[index]) * double.Min(MaxBarHeight, ActualHeight));
             // Opacity depends on the slot position within a full row, not within the visible bars.
             // The Max guards against dividing by zero when count is 0 or 1.
-            var faded = (double)index / int.Max(1, count - 1);
+            var faded = (double)(count - visible.Count + index) / int.Max(1, count - 1);
             drawing.PushOpacity(Fade ? 0.25 + 0.75 * faded : 1);
             drawing.DrawRoundedRectangle(Fill, null,
                 new Rect(left + index * 5, (ActualHeight - height) / 2, 3, height),

@@ -221,9 +221,9 @@ public static partial class MessageDocument
                     break;
 
                 // A stray closing list tag with no open list is ignored.
+                // Closing a nested list returns to the item that holds it.
                 case "ul" or "ol" when lists.Count > 0:
-                    lists.Pop();
-                    item = null;
+                    item = lists.Pop().Parent as ListItem;
                     paragraph = null;
                     break;
 

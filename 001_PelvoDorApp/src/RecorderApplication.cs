@@ -145,9 +145,11 @@ public partial class RecorderApplication
         catch (Exception bad) when (bad is System.ComponentModel.Win32Exception or InvalidOperationException
                                         or System.ApplicationException or System.IO.IOException)
         {
-            // On failure the flag is reset so a later request can try again. The app quits only
-            // after the start succeeded.
+            // On failure the flag is reset and the claim taken back, so a later request can try
+            // again and a later launch still finds this copy. The app quits only after the start
+            // succeeded.
             relaunching = false;
+            onlyCopy = OnlyCopy.Claim(() => Dispatcher.BeginInvoke(ShowForAnotherLaunch));
             services?.Log.Write($"relaunch failed: {Log.Describe(bad)}");
             return;
         }

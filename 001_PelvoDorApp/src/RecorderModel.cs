@@ -22,6 +22,7 @@ public sealed class RecorderModel : Observable, IAgentRecorder, IDisposable
     /// <paramref name="source"/>, and tells the user it happened.</summary>
     public async Task<bool> StartForAgent(string client, string? source)
     {
+        var wasRecording = IsRecording;
         // Null means the source chosen in the window.
         if (source == null)
         {
@@ -33,13 +34,14 @@ public sealed class RecorderModel : Observable, IAgentRecorder, IDisposable
         }
 
         // StartAsync reports a failure only through Message, and returns early while busy or
-        // recording, so the result is read from IsRecording.
-        if (IsRecording)
+        // recording, so the result is whether IsRecording turned on during this call.
+        var started = !wasRecording && IsRecording;
+        if (started)
         {
             Notify(L.T("Recording started by an AI agent"), L.T("“{0}” started this recording.", client));
         }
 
-        return IsRecording;
+        return started;
     }
 
     private void Notify(string title, string body) => Notifier.Notify(title, body, null);
