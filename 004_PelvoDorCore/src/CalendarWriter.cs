@@ -71,9 +71,11 @@ public sealed class CalendarWriter
         var contents = agreement.IcsFile(notes: notes) ?? throw CalendarWriteError.NoDate();
         var folder = Path.Combine(temporaryFolder ?? Path.GetTempPath(), EventsFolderName);
         Directory.CreateDirectory(folder);
-        // The name comes only from the title. A second agreement with the same title overwrites
-        // the first one's file.
+        // The name comes from the title. A second agreement with the same title gets a number, so
+        // it doesn't overwrite the first one's file before the calendar has read it.
         var path = Path.Combine(folder, Strings.SafeFileName(agreement.Title) + ".ics");
+        for (var number = 2; File.Exists(path); number++)
+            path = Path.Combine(folder, $"{Strings.SafeFileName(agreement.Title)} {number}.ics");
         // UTF-8 without a BOM.
         File.WriteAllText(path, contents, new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
         opener.OpenFile(path);

@@ -90,10 +90,10 @@ public static partial class DateText
 
     /// <summary>
     /// Four-digit year, month, day, hour, minute, second, optional fraction, then a
-    /// designator or ±HH[:MM] offset.
+    /// designator or ±HH[:MM] offset, in ASCII digits only, which int.Parse reads.
     /// </summary>
     [GeneratedRegex(
-        @"^(\d{4})-(\d{2})-(\d{2})[Tt](\d{2}):(\d{2}):(\d{2})(\.\d+)?([Zz]|[+-]\d{2}:?\d{2})$",
+        @"^([0-9]{4})-([0-9]{2})-([0-9]{2})[Tt]([0-9]{2}):([0-9]{2}):([0-9]{2})(\.[0-9]+)?([Zz]|[+-][0-9]{2}:?[0-5][0-9])$",
         RegexOptions.CultureInvariant)]
     private static partial Regex InternetDateTime();
 }

@@ -148,6 +148,8 @@ public sealed class JsonFileSettingsStore : ISettingsStore
     readonly string path;
     readonly Dictionary<string, JsonElement> values = [];
     readonly Lock gate = new();
+    // Set when the file exists but couldn't be read, so a write would replace settings never loaded.
+    readonly bool unread;
 
     // Indented and with characters left unescaped where JSON allows, so the file stays legible.
     static readonly JsonWriterOptions FileFormat = new()
@@ -162,8 +164,9 @@ public sealed class JsonFileSettingsStore : ISettingsStore
         // A missing file starts the store empty.
         if (!File.Exists(path))
             return;
-        // A read error, or no object read from the file, also leaves the store empty; the next
-        // write then replaces the file with only the keys set since.
+        // A read error, or no object read from the file, also leaves the store empty. With no
+        // object the next write replaces the file with only the keys set since; after a read error
+        // the file is left as it is, and changes last only until the app quits.
         try
         {
             if (JsonRead.Object(File.ReadAllBytes(path)) is not { } root)
@@ -174,6 +177,7 @@ public sealed class JsonFileSettingsStore : ISettingsStore
         }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
         {
+            unread = true;
         }
     }
 
@@ -206,6 +210,8 @@ public sealed class JsonFileSettingsStore : ISettingsStore
 
     void Save()
     {
+        if (unread)
+            return;
         if (Path.GetDirectoryName(path) is { Length: > 0 } directory)
             Directory.CreateDirectory(directory);
         // Written beside the target and then moved over it, so an interrupted write leaves the old

@@ -400,9 +400,9 @@ public sealed class TranscriptionClient
 
     private static List<TranscriptionResult.Turn> WithNearestSpeaker(List<TranscriptionResult.Turn> turns)
     {
-        List<TranscriptionResult.Turn> known = turns.Where(turn => turn.Channel == TranscriptChannel.Them).ToList();
-        // With no turn on the other side there is no speaker to borrow, so the list comes back as
-        // it was.
+        List<TranscriptionResult.Turn> known = turns.Where(turn => turn.Channel == TranscriptChannel.Them && turn.Speaker is not null).ToList();
+        // With no numbered turn on the other side there is no speaker to borrow, so the list comes
+        // back as it was.
         if (known.Count == 0)
         {
             return turns;
