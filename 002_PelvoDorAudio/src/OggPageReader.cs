@@ -116,10 +116,11 @@ internal static class OggPageReader
 				if (continued && packet.Length == 0)
 					skipping = true;
 				// A page that is not a continuation drops a packet left unfinished, and ends any skip.
-				if (!continued && packet.Length > 0)
-					packet.SetLength(0);
 				if (!continued)
+				{
+					packet.SetLength(0);
 					skipping = false;
+				}
 				var finished = new List<byte[]>();
 				int begin = HeaderBytes + segments;
 				for (int i = 0; i < segments; i++)

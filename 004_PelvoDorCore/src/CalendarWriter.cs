@@ -73,9 +73,10 @@ public sealed class CalendarWriter
         Directory.CreateDirectory(folder);
         // The name comes from the title. A second agreement with the same title gets a number, so
         // it doesn't overwrite the first one's file before the calendar has read it.
-        var path = Path.Combine(folder, Strings.SafeFileName(agreement.Title) + ".ics");
+        var name = Strings.SafeFileName(agreement.Title);
+        var path = Path.Combine(folder, name + ".ics");
         for (var number = 2; File.Exists(path); number++)
-            path = Path.Combine(folder, $"{Strings.SafeFileName(agreement.Title)} {number}.ics");
+            path = Path.Combine(folder, $"{name} {number}.ics");
         // UTF-8 without a BOM.
         File.WriteAllText(path, contents, new System.Text.UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
         opener.OpenFile(path);
