@@ -41,9 +41,9 @@ public static class Microphones
     {
         IMMDeviceEnumerator enumerator = (IMMDeviceEnumerator)new MMDeviceEnumerator();
 
-        var def = DefaultDevice(enumerator);
+        var defaultDevice = DefaultDevice(enumerator);
         // Null when there is no microphone, and then no entry is marked as the default.
-        var defaultId = def is null ? null : Id(def);
+        var defaultId = defaultDevice is null ? null : Id(defaultDevice);
 
         var all = new List<Microphone>();
 

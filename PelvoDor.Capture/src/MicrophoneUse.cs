@@ -54,7 +54,7 @@ public static class MicrophoneUse
         List<MicrophoneSession> sessions = [];
 
         // Read once per device and shared by all of its sessions.
-        var device_ = Microphones.Name(device);
+        var deviceName = Microphones.Name(device);
 
         var iid = typeof(IAudioSessionManager2).GUID;
 
@@ -69,23 +69,23 @@ public static class MicrophoneUse
             enumerator.GetSession(i, out var control);
 
             // A session that cannot report its process is skipped.
-            if (control is not IAudioSessionControl2 two)
+            if (control is not IAudioSessionControl2 session)
             {
                 continue;
             }
 
             AudioSessionState state;
 
-            two.GetState(&state);
-            two.GetProcessId(out var processId);
+            session.GetState(&state);
+            session.GetProcessId(out var processId);
 
             // IsSystemSoundsSession returns S_OK for the system sounds session and S_FALSE
             // otherwise, and both count as success, so only an exact match with S_OK is true.
-            var system = two.IsSystemSoundsSession().Value == (int)HRESULT.S_OK;
+            var system = session.IsSystemSoundsSession().Value == (int)HRESULT.S_OK;
 
             sessions.Add(new MicrophoneSession(
                 processId,
-                device_,
+                deviceName,
                 state == AudioSessionState.AudioSessionStateActive,
                 system));
         }
