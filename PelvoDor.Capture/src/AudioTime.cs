@@ -14,5 +14,5 @@ internal static class AudioTime
     /// <summary>
     /// Multiplies in long to avoid int overflow: 24000 frames at 48000 Hz is 5,000,000 ticks.
     /// </summary>
-    public static TimeSpan Of(int frames, int sampleRate) => TimeSpan.FromTicks(frames * (long)TimeSpan.TicksPerSecond / sampleRate);
+    public static TimeSpan Of(int frames, int sampleRate) => TimeSpan.FromTicks(frames * TimeSpan.TicksPerSecond / sampleRate);
 }

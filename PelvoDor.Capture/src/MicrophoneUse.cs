@@ -81,7 +81,7 @@ public static class MicrophoneUse
 
             // IsSystemSoundsSession returns S_OK for the system sounds session and S_FALSE
             // otherwise, and both count as success, so only an exact match with S_OK is true.
-            var system = session.IsSystemSoundsSession().Value == (int)HRESULT.S_OK;
+            var system = session.IsSystemSoundsSession().Value == HRESULT.S_OK;
 
             sessions.Add(new MicrophoneSession(
                 processId,
