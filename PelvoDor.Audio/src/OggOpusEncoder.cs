@@ -233,7 +233,7 @@ public sealed class OggOpusEncoder : IDisposable
         buffer[8] = 1; // version
         buffer[9] = (byte)channels;
         BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(10), (ushort)preSkip);
-        BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(12), 48000); // metadata only
+        BinaryPrimitives.WriteUInt32LittleEndian(buffer.AsSpan(12), SampleRate); // metadata only
         BinaryPrimitives.WriteUInt16LittleEndian(buffer.AsSpan(16), 0); // output gain
         buffer[18] = MappingFamilyOfIndependentStreams;
         buffer[19] = (byte)streams;

@@ -131,7 +131,7 @@ public sealed class OggOpusStream : IDisposable
 	/// <summary>
 	/// The length in seconds.
 	/// </summary>
-	public double Duration => Length / 48000d;
+	public double Duration => Length / (double)SampleRate;
 
 	/// <summary>
 	/// The next frame to be read.

@@ -45,7 +45,7 @@ internal sealed class OggPageStream : IDisposable
 	/// <summary>
 	/// Header, a lacing table of 255 segments, and a body of 255 × 255 bytes: the longest a page can be.
 	/// </summary>
-	public const int LongestPage = 27 + 255 + 255 * 255;
+	public const int LongestPage = HeaderBytes + 255 + 255 * 255;
 	/// <summary>
 	/// The segment count is the header's last byte, at 26.
 	/// </summary>

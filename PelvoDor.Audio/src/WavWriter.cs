@@ -70,7 +70,7 @@ public sealed class WavWriter : IDisposable
         "RIFF"u8.CopyTo(header);
         // The RIFF size leaves out the 8 bytes of "RIFF" and the size field itself: 1000 data
         // bytes give 1036.
-        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(4), data + 44 - 8);
+        BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(4), data + HeaderBytes - 8);
         "WAVEfmt "u8.CopyTo(header.AsSpan(8));
         BinaryPrimitives.WriteUInt32LittleEndian(header.AsSpan(16), 16);
         // Format tag 1 is integer PCM.
