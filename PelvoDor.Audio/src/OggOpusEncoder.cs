@@ -39,7 +39,7 @@ public sealed class OggOpusEncoder : IDisposable
     private readonly byte[] packetBuffer = new byte[PACKET_BUFFER_BYTES];
     private float[] carry;
     private int carryCount;
-    private long samplesIn;   // input frames received, not counting the head's padding
+    private long framesIn;    // input frames received, not counting the head's padding
     private long framesOut;   // frames encoded so far
     private bool finished;    // Finish or Dispose ran
 
@@ -110,7 +110,7 @@ public sealed class OggOpusEncoder : IDisposable
         ObjectDisposedException.ThrowIf(finished, this);
         AppendToCarry(interleaved);
         // Counts whole frames; the input is expected to be a multiple of the channel count.
-        samplesIn += interleaved.Length / channels;
+        framesIn += interleaved.Length / channels;
         EncodeCarry(last: false);
     }
 
@@ -127,7 +127,7 @@ public sealed class OggOpusEncoder : IDisposable
 
         // Rounds input plus pre-skip up to a whole frame, less what's already encoded or carried.
         // For example, 1000 frames in with pre-skip 312 gives 1920 − 1000 = 920 frames of silence.
-        var pad = (samplesIn + preSkip + FrameSize - 1) / FrameSize * FrameSize
+        var pad = (framesIn + preSkip + FrameSize - 1) / FrameSize * FrameSize
             - framesOut * FrameSize - carryCount / channels; // frames short of the end
         if (pad < 0)
             pad = 0;
@@ -160,7 +160,7 @@ public sealed class OggOpusEncoder : IDisposable
     {
         var perFrame = FrameSize * channels;
         // Where the decoded audio should end, in 48 kHz frames including the pre-skip.
-        var intended = samplesIn + preSkip;
+        var intended = framesIn + preSkip;
         var start = 0;
         while (carryCount - start >= perFrame)
         {
