@@ -146,17 +146,17 @@ internal sealed class OggPageStream : IDisposable
 			return null;
 		// Counted from the page start, so it ends as the whole page length: lacing 255, 255, 10
 		// gives 27 + 3 + 520 = 550.
-		int bodies = HeaderBytes + segments;
+		int length = HeaderBytes + segments;
 		for (int segment = 0; segment < segments; segment++)
-			bodies += data[HeaderBytes + segment];
-		if (data.Length < bodies)
+			length += data[HeaderBytes + segment];
+		if (data.Length < length)
 			return null;
-		var whole = data[..bodies];
+		var whole = data[..length];
 		if (!HasValidChecksum(whole))
 			return null;
 		return new OggPageAt(
 			at,
-			bodies,
+			length,
 			BinaryPrimitives.ReadInt64LittleEndian(whole[6..]),
 			BinaryPrimitives.ReadUInt32LittleEndian(whole[14..]),
 			whole[5],

@@ -245,12 +245,12 @@ public sealed class StereoProcessor
 			if ( !otherActive )
 				Confirmed = true;
 
-			if ( SpeechDB is not { } floor )
+			if ( SpeechDB is not { } speech )
 				SpeechDB = rmsDB;
-			else if ( rmsDB > floor )
-				SpeechDB = floor + ( rmsDB - floor ) * MathF.Min( 1, 0.024999999f );								// quick: louder blocks raise it
+			else if ( rmsDB > speech )
+				SpeechDB = speech + ( rmsDB - speech ) * MathF.Min( 1, 0.024999999f );								// quick: louder blocks raise it
 			else if ( !IsLeak || !otherActive )
-				SpeechDB = floor + ( rmsDB - floor ) * MathF.Min( 1, 0.0016666666f );     // glacial, so a leak fading slowly cannot drag it down
+				SpeechDB = speech + ( rmsDB - speech ) * MathF.Min( 1, 0.0016666666f );     // glacial, so a leak fading slowly cannot drag it down
 		}
 	}
 }

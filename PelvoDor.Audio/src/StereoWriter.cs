@@ -129,14 +129,14 @@ public sealed class StereoWriter : IDisposable
 				processor.Process( l.Slice( at, FrameSamples ), r.Slice( at, FrameSamples ) );
 		if ( OnLevels is { } levels )
 		{
-			var a = 0f;
-			var b = 0f;
+			var leftPeak = 0f;
+			var rightPeak = 0f;
 			for ( int i = 0; i < count; i++ )
 			{
-				a = MathF.Max(a, MathF.Abs(l[i]));
-				b = MathF.Max(b, MathF.Abs(r[i]));
+				leftPeak = MathF.Max(leftPeak, MathF.Abs(l[i]));
+				rightPeak = MathF.Max(rightPeak, MathF.Abs(r[i]));
 			}
-			levels(a, b);
+			levels(leftPeak, rightPeak);
 		}
 
 		// Keep the conversion buffer: nothing allocated per flush

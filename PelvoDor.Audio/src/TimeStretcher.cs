@@ -182,13 +182,13 @@ public sealed class TimeStretcher
             if(readyIndex >= Hop && !MakeHop())
                 break;
 
-            int frame = Math.Min(Hop - readyIndex, frames - written);
+            int count = Math.Min(Hop - readyIndex, frames - written);
 
-            ready.AsSpan(readyIndex * channels, frame * channels)
+            ready.AsSpan(readyIndex * channels, count * channels)
                 .CopyTo(interleaved.Slice(written * channels));
 
-            readyIndex += frame;
-            written += frame;
+            readyIndex += count;
+            written += count;
         }
 
         return written;
@@ -286,34 +286,34 @@ public sealed class TimeStretcher
 
         Span<float> coarseThinned = coarseTarget.AsSpan(0, thinnedTarget);
 
-        long tied = center;
+        long best = center;
 
         // The refined candidates must beat the ideal point to replace it.
         float bestScore = Score(target, samples.AsSpan((int)(center - inputStart), Window));
         int bestOffset = -1;
-        float found = float.NegativeInfinity;
+        float bestCoarseScore = float.NegativeInfinity;
 
         // Offsets are in groups, so coarse candidates are four frames apart.
         for(int at = 0; at + thinnedTarget <= thinnedRegion; at += 1)
         {
             float score = Score(coarseThinned, coarseRegion.AsSpan(at, thinnedTarget));
 
-            if(score > found)
+            if(score > bestCoarseScore)
             {
-                found = score;
+                bestCoarseScore = score;
                 bestOffset = at;
             }
         }
 
         // Nothing was compared, so the ideal point stands.
         if(bestOffset < 0)
-            return tied;
+            return best;
 
         // Back to frames: offset 10 is below + 40.
-        long window = below + (bestOffset * Coarse);
+        long coarseBest = below + (bestOffset * Coarse);
 
         // Refine around the coarse best at full resolution.
-        for(long position = Math.Max(below, window - Fine); position <= Math.Min(highest, window + Fine); position += 1)
+        for(long position = Math.Max(below, coarseBest - Fine); position <= Math.Min(highest, coarseBest + Fine); position += 1)
         {
             float score = Score(target, samples.AsSpan((int)(position - inputStart), Window));
 
@@ -321,11 +321,11 @@ public sealed class TimeStretcher
             if(score > bestScore)
             {
                 bestScore = score;
-                tied = position;
+                best = position;
             }
         }
 
-        return tied;
+        return best;
     }
 
     /// <summary>A window's resemblance to the one it continues: an inner product normalised by the candidate's energy.</summary>

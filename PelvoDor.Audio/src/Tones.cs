@@ -27,11 +27,11 @@ public static class Tones
 
         for(int index = 0; index < samples.Length; index += 1)
         {
-            float now = Bell(880, index / SampleRate);
-            float appearance = index < delay ? 0 : Bell(1318.5, (index - delay) / SampleRate);
+            float first = Bell(880, index / SampleRate);
+            float second = index < delay ? 0 : Bell(1318.5, (index - delay) / SampleRate);
 
             // Each voice peaks at 0.1, so the sum stays within ±0.2.
-            samples[index] = now + appearance;
+            samples[index] = first + second;
         }
 
         return samples;

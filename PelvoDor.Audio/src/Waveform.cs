@@ -152,14 +152,14 @@ public static class Waveform
                 // Clamped so rounding at a range edge can't write another worker's column.
                 int bin = Math.Clamp((int)((position + frame) / framesPerBin), firstBin, endBin - 1);
 
-                for(int stored = 0; stored < Lanes; stored += 1)
+                for(int lane = 0; lane < Lanes; lane += 1)
                 {
                     // A mono file feeds both lanes from channel 0; channels past the second are
                     // ignored.
-                    float value = Math.Abs(chunk[(frame * channels) + Math.Min(stored, channels - 1)]);
+                    float value = Math.Abs(chunk[(frame * channels) + Math.Min(lane, channels - 1)]);
 
                     // No lock: each column has only one writer.
-                    if(value > peaks[stored][bin]) peaks[stored][bin] = value;
+                    if(value > peaks[lane][bin]) peaks[lane][bin] = value;
                 }
             }
 
