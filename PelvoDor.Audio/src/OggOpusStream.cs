@@ -76,8 +76,7 @@ public sealed class OggOpusStream : IDisposable
 		pages = new OggPageStream(path);
 		try
 		{
-			var first = pages.FindPage(0, pages.Length);
-			if (first is not { } head || !head.BeginsStream)
+			if (pages.FindPage(0, pages.Length) is not { } head || !head.BeginsStream)
 				throw OggOpusException.NotOggOpus();
 			serial = head.Serial;
 			page = head;

@@ -102,8 +102,7 @@ internal sealed class OggPageStream : IDisposable
 				return null;
 			// Refill so the longest page from here is in the window before its header is read.
 			Show(scanning);
-			var header = PageStartingAt(scanning);
-			if (header is { } page)
+			if (PageStartingAt(scanning) is { } page)
 				return page;
 			// No valid page here; move one byte on.
 			scanning += 1;
