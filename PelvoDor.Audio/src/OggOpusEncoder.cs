@@ -184,8 +184,8 @@ public sealed class OggOpusEncoder : IDisposable
             framesOut += 1;
             // The last packet's granule stops at the input's end, so the padding decodes as nothing.
             var granule = isLast
-                ? Math.Min(framesOut * (long)FrameSize, intended)
-                : framesOut * (long)FrameSize;
+                ? Math.Min(framesOut * FrameSize, intended)
+                : framesOut * FrameSize;
             // For example, 1000 frames with pre-skip 312 make two packets, the last at granule
             // min(1920, 1312) = 1312, so 1000 frames decode.
             pages.Add(packetBuffer.AsSpan(0, size), granule, false, isLast);
