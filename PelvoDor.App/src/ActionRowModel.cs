@@ -33,7 +33,7 @@ public sealed record ActionRowModel(
     /// <summary>
     /// A row that is not done gets no glyph.
     /// </summary>
-    public string DoneGlyph => Done ? "\uE73E" : "";
+    public string DoneGlyph => Done ? Glyph.Check : "";
 }
 
 /// <summary>A cluster of action items under one topic.</summary>

@@ -224,7 +224,7 @@ public partial class RecorderApplication : Application
         switch (change.PropertyName)
         {
             case nameof(RecorderModel.IsRecording) when services.Recorder.IsRecording:
-                banner.Show(new Banner("\uE7C8", "Record", L.T("Recording started"),
+                banner.Show(new Banner(Glyph.Record, "Record", L.T("Recording started"),
                     services.Recorder.RecordingName ?? "",
                     L.T("Stop"), () => { if (services.Recorder.IsRecording) services.Recorder.Toggle(); }));
                 break;
@@ -232,12 +232,12 @@ public partial class RecorderApplication : Application
                 // The offer is captured when saving and checked again on click, since it may lapse
                 // in between.
                 var offersFreeCalls = services.Library.TrialStatus?.IsOffer == true;
-                banner.Show(new Banner("\uE73E", "Good", L.T("Recording saved"),
+                banner.Show(new Banner(Glyph.Saved, "Good", L.T("Recording saved"),
                     Path.GetFileName(file), offersFreeCalls ? L.T("Transcribe Free") : L.T("View"), () => View(file, offersFreeCalls)), 8);
                 PromptForFreeCalls(file);
                 break;
             case nameof(RecorderModel.LastDiscarded) when services.Recorder.LastDiscarded is { } skipped:
-                banner.Show(new Banner("\uE778", "Secondary", L.T("{0} not answered", skipped),
+                banner.Show(new Banner(Glyph.HangUp, "Secondary", L.T("{0} not answered", skipped),
                     L.T("Nobody spoke, so nothing was kept."), null, null));
                 break;
         }
@@ -269,7 +269,7 @@ public partial class RecorderApplication : Application
         if (tray is { } area && SystemNotifications.AreOn)
             area.Notify(message.Title, summary, () => OpenMessages(message.Id));
         else
-            banner.Show(new Banner("\uE789", "Accent", message.Title, summary, L.T("Open"), () => OpenMessages(message.Id)), 12);
+            banner.Show(new Banner(Glyph.Megaphone, "Accent", message.Title, summary, L.T("Open"), () => OpenMessages(message.Id)), 12);
     }
 
     /// After waking, resumes transcriptions and checks for messages once the
@@ -302,7 +302,7 @@ public partial class RecorderApplication : Application
         var before = Settings.GetString("lastRunVersion");
         Settings.Set("lastRunVersion", version);
         if (before == null || before == version) return;
-        banner.Show(new Banner("\uE896", "Accent", L.T("Updated to {0}", version),
+        banner.Show(new Banner(Glyph.Updated, "Accent", L.T("Updated to {0}", version),
             L.T("PelvoDor is up to date."), null, null));
     }
 

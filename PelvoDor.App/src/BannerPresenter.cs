@@ -101,7 +101,7 @@ public sealed class BannerPresenter
         var close = new Button
         {
             Style = (Style)Application.Current.Resources["IconButton"],
-            Content = "\uE711",
+            Content = Glyph.Close,
             FontSize = 10,
             Width = 22,
             Height = 22,

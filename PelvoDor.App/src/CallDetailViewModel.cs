@@ -554,9 +554,9 @@ public sealed class CallDetailViewModel : Observable
         {
             string mark = agreement.Kind switch
             {
-                AgreementKind.Meeting => "\uE77B",
-                AgreementKind.Deadline => "\uE823",
-                _ => "\uEA8F"
+                AgreementKind.Meeting => Glyph.Person,
+                AgreementKind.Deadline => Glyph.Clock,
+                _ => Glyph.Bell
             };
             string? error = agreement.Id is { } id ? library.AgreementErrors.GetValueOrDefault(id) : null;
             Agreements.Add(new AgreementRowModel(agreement, mark, WhenOf(agreement), error));

@@ -77,7 +77,7 @@ public partial class PlayerView : UserControl
         var peaks = player?.Peaks;
 
         PlayButton.IsEnabled = duration > 0;
-        PlayGlyph.Text = isPlaying ? "\uE769" : "\uE768";
+        PlayGlyph.Text = isPlaying ? Glyph.Pause : Glyph.Play;
         PlayButton.ToolTip = isPlaying ? L.T("Pause (Space)") : L.T("Play (Space)");
         AutomationProperties.SetName(PlayButton, isPlaying ? L.T("Pause") : L.T("Play"));
         // Hidden rather than Collapsed, so the lanes keep their space and the layout does not jump

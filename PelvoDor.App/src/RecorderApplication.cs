@@ -61,7 +61,7 @@ public partial class RecorderApplication
         await account.RefreshReferralAsync();
         if (!InvitePrompt.IsDue(account.IsSignedIn, Settings, account.InvitesAreOpen)) return;
         InvitePrompt.MarkShown(Settings);
-        banner.Show(new Banner("\uE8FA", "Accent", L.T("Like the transcript?"),
+        banner.Show(new Banner(Glyph.Invite, "Accent", L.T("Like the transcript?"),
             L.T("Invite a friend: you both get free credit."), L.T("Invite"), () => OpenSettings(SettingsTab.AI))
             { DetailLines = 2 }, 12);
     }
