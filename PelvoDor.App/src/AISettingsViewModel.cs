@@ -26,9 +26,9 @@ public sealed class AISettingsViewModel : Observable
         var summaryLanguages = new List<PopUpEntry>();
         // "app" and "call" are machine names stored as the summary language. Every other entry is
         // a language code listed by native name.
-        summaryLanguages.Add(PopUpEntry.Item("app", L.T("App language ({0})",
+        summaryLanguages.Add(PopUpEntry.Item(Core.SummaryLanguage.FollowsApp, L.T("App language ({0})",
             AppLanguage.NativeName(language.InUse))));
-        summaryLanguages.Add(PopUpEntry.Item("call", L.T("Same as the call")));
+        summaryLanguages.Add(PopUpEntry.Item(Core.SummaryLanguage.MatchesCall, L.T("Same as the call")));
         summaryLanguages.Add(PopUpEntry.Separator);
         summaryLanguages.AddRange(AppLanguage.ByNativeName.Select(code =>
             PopUpEntry.Item(code, AppLanguage.NativeName(code))));
@@ -149,7 +149,7 @@ public sealed class AISettingsViewModel : Observable
         set
         {
             if (value is null || value == Core.SummaryLanguage.Chosen(settings)) return;
-            Core.SettingsStoreExtensions.Set(settings, "summaryLanguage", value);
+            Core.SettingsStoreExtensions.Set(settings, Core.SummaryLanguage.Key, value);
             // Announced by hand, because nothing here observes the settings store.
             Changed(nameof(SummaryLanguage));
         }

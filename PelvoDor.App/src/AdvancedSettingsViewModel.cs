@@ -100,14 +100,14 @@ public sealed class AdvancedSettingsViewModel : Observable
     public bool SharesUsageStatistics
     {
         // A missing setting counts as on. Only an explicit false turns statistics off.
-        get => settings.GetOptionalBool("shareUsageStatistics") ?? true;
+        get => settings.GetOptionalBool(UsageStatistics.SharingKey) ?? true;
         // The value is stored before notifying, so the binding reads back what was saved.
-        set { settings.Set("shareUsageStatistics", value); Changed(nameof(SharesUsageStatistics)); }
+        set { settings.Set(UsageStatistics.SharingKey, value); Changed(nameof(SharesUsageStatistics)); }
     }
 
     public bool IntroOnNextStart
     {
-        get => settings.GetBool("showIntroOnNextStart");
-        set { settings.Set("showIntroOnNextStart", value); Changed(nameof(IntroOnNextStart)); }
+        get => settings.GetBool(OnboardingFlow.OnceMoreKey);
+        set { settings.Set(OnboardingFlow.OnceMoreKey, value); Changed(nameof(IntroOnNextStart)); }
     }
 }

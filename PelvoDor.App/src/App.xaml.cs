@@ -140,7 +140,7 @@ public partial class RecorderApplication : Application
     }
 
     static bool StartsHidden(IReadOnlyList<string> arguments)
-        => LoginItem.WasUsed(arguments) || AppLaunch.Has(arguments, "--hidden") || AppLaunch.Has(arguments, "--after-update");
+        => LoginItem.WasUsed(arguments) || AppLaunch.Has(arguments, AppLaunch.Hidden) || AppLaunch.Has(arguments, AppLaunch.AfterUpdate);
 
     /// <summary>
     /// &amp;&amp; binds tighter than ||, so playback alone is enough.

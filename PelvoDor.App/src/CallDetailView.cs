@@ -230,7 +230,7 @@ public partial class CallDetailView : UserControl
 		// None is never offered, so the combo box's indexes line up with this list rather than
 		// with AllCases.
 		var destinations = CalendarDestinationExtensions.AllCases.Where(destination => destination != CalendarDestination.None).ToList();
-		var remembered = CalendarDestinationExtensions.FromRawValue(settings.GetString("calendarDestination"));
+		var remembered = CalendarDestinationExtensions.FromRawValue(settings.GetString(CalendarDestinationExtensions.StorageKey));
 		// The agreement's start as wall-clock time in the local calendar.
 		var start = agreement.Start is { } at ? LocalCalendar.Current.WallClock(at) : DateTime.Now;
 
@@ -299,7 +299,7 @@ public partial class CallDetailView : UserControl
 			var chosen = destinations[Math.Max(0, destination.SelectedIndex)];
 			// The choice is remembered before the event is added, so the next popup offers it
 			// first.
-			settings.Set("calendarDestination", chosen.RawValue());
+			settings.Set(CalendarDestinationExtensions.StorageKey, chosen.RawValue());
 			// "with" builds a new agreement; row.Agreement itself keeps its computed values.
 			detail.AddToCalendar(agreement with
 			{

@@ -24,7 +24,7 @@ public partial class RecorderApplication
     }
 
     private bool IsOnboarding
-        => onboardingWindow is { IsVisible: true } || services == null || !services.Settings.GetBool("onboardingDone");
+        => onboardingWindow is { IsVisible: true } || services == null || !services.Settings.GetBool(OnboardingFlow.DoneKey);
 
     private void PromptForFreeCalls(string? saved = null)
     {
@@ -75,7 +75,7 @@ public partial class RecorderApplication
         // Only one guide is open at a time.
         if (onboardingWindow is { } open) { open.Activate(); return; }
         var flow = new OnboardingFlow(services, Relaunch, Dispatcher);
-        if (services.Settings.GetBool("onboardingDone")) flow.KeepCurrentSettings();
+        if (services.Settings.GetBool(OnboardingFlow.DoneKey)) flow.KeepCurrentSettings();
         flow.Finish = FinishOnboarding;
         var window = new OnboardingWindow(flow);
         window.Closed += (_, _) =>
@@ -99,7 +99,7 @@ public partial class RecorderApplication
         if (services == null || window == null) return;
         // The guide wins over --after-update and hidden starts.
         if (OnboardingFlow.IsDue(services.Settings)) { ShowOnboarding(); return; }
-        if (AppLaunch.Has(arguments, "--after-update")) { RestoreWindowAfterUpdate(); return; }
+        if (AppLaunch.Has(arguments, AppLaunch.AfterUpdate)) { RestoreWindowAfterUpdate(); return; }
         if (StartsHidden(arguments)) return;
         var offering = LanguageOffer.IsDue(services.Settings, services.Language.Chosen);
         window.IsOfferingLanguage = offering;
