@@ -105,7 +105,7 @@ public sealed class AppServices : IDisposable
         Recorder = new RecorderModel(Library, Database.IsTemporary, settings, Log, dispatcher);
         Agents = new AgentAccess(Recorder, settings, Log, dispatcher);
         Updates = new WindowsUpdateController(app, version,
-            new AppUpdates(Http, version, app.UpdatePublicKey, null, Log, null, "windows"), Recorder, Library,
+            new AppUpdates(Http, version, app.UpdatePublicKey, null, Log, null, AppUpdates.Windows), Recorder, Library,
             settings, Log, Shell, dispatcher);
 
         // Uses app.Version, the same version string the User-Agent header carries.

@@ -254,7 +254,7 @@ public partial class CallDetailView : UserControl
 		// The nearest offered length is preselected. For 50 minutes, 45 is 5 away and 60 is 10
 		// away, so 45 is chosen. On a tie MinBy keeps the earlier entry, so 75 becomes 60 rather
 		// than 90.
-		var wanted = agreement.DurationMinutes ?? 30;
+		var wanted = agreement.DurationMinutes ?? Agreement.DefaultMinutes;
 		var duration = new ComboBox
 		{
 			ItemsSource = Durations.Select(minutes => Recording.MinutesText(minutes * 60.0)).ToList(),

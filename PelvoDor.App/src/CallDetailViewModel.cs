@@ -575,7 +575,7 @@ public sealed class CallDetailViewModel : Observable
             parts.Add(DateText.ShortTime(start));
             // A missing duration counts as 30 minutes. MinutesText takes seconds, so 45 minutes is
             // passed as 2700.
-            parts.Add(Recording.MinutesText((agreement.DurationMinutes ?? 30) * 60));
+            parts.Add(Recording.MinutesText((agreement.DurationMinutes ?? Agreement.DefaultMinutes) * 60));
         }
         if (agreement.Owner is { } owner) parts.Add(owner.Label());
         return string.Join(" · ", parts);

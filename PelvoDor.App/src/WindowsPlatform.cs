@@ -41,7 +41,7 @@ public sealed class WindowsAppInfo : IAppInfo
     /// <summary>
     /// Every architecture other than Arm64, x86 included, reports "x64".
     /// </summary>
-    public static string Architecture => RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? "arm64" : "x64";
+    public static string Architecture => RuntimeInformation.OSArchitecture == System.Runtime.InteropServices.Architecture.Arm64 ? AppRelease.Arm64 : AppRelease.X64;
     /// <summary>Where the program is.</summary>
     public static string InstallFolder => Path.GetDirectoryName(Environment.ProcessPath);
     /// <summary>
