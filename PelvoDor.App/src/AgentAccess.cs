@@ -96,9 +96,7 @@ public sealed class AgentAccess : Observable
         {
             // The first ShownActivity entries are copied into a new list on each read, so a
             // changed list reaches the view as a new instance.
-            List<AgentActivity> list = new();
-            list.AddRange(Activity.Take(ShownActivity));
-            return list;
+            return Activity.Take(ShownActivity).ToList();
         }
     }
 

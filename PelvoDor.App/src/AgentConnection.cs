@@ -41,10 +41,8 @@ public sealed class AgentConnection : Observable
     /// <summary>The connection card.</summary>
     public AgentConnection()
     {
-        var clients = new List<AgentConnectionChoice>();
-        clients.AddRange(AgentConnectionClientExtensions.AllCases.Select(client =>
-            new AgentConnectionChoice(client, client.Title())));
         // Clients is a fixed copy taken once, in AllCases order.
-        Clients = [.. clients];
+        Clients = [.. AgentConnectionClientExtensions.AllCases.Select(client =>
+            new AgentConnectionChoice(client, client.Title()))];
     }
 }

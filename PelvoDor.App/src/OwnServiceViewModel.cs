@@ -248,11 +248,9 @@ public sealed class OwnServiceViewModel : Observable, IDisposable
         if (catalog.Current == ModelCatalog.State.Listed) names = catalog.Offered;
         else
         {
-            var list = new List<string>();
             // A chosen "a" with suggestion "a" gives just "a". Empty names are dropped, so with
             // nothing chosen and no suggestion the list is empty.
-            list.AddRange(new[] { chosen, Preset.SuggestedModel(purpose) ?? "" }.Where(name => name.Length > 0).Distinct());
-            names = list;
+            names = new[] { chosen, Preset.SuggestedModel(purpose) ?? "" }.Where(name => name.Length > 0).Distinct().ToList();
         }
         var entries = names.Select(name => PopUpEntry.Item(name, name)).ToList();
         // The chosen value is always present. Nothing chosen puts an empty placeholder first. A

@@ -55,9 +55,7 @@ public sealed class Permissions : Observable
     {
         get
         {
-            var list = new List<Kind>();
-            list.AddRange(AllCases.Where(kind => !IsGranted(kind)));
-            return list;
+            return AllCases.Where(kind => !IsGranted(kind)).ToList();
         }
     }
 
