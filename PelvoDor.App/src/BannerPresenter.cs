@@ -81,7 +81,7 @@ public sealed class BannerPresenter
     {
         var tint = Palette.Brush(banner.Tint);
         // Fixed width, so long titles trim with an ellipsis instead of widening the toast.
-        var grid = new DockPanel { Width = 332 };
+        var dock = new DockPanel { Width = 332 };
 
         var icon = new TextBlock
         {
@@ -96,7 +96,7 @@ public sealed class BannerPresenter
         // DockPanel places children in order: icon left, close far right, the action button left
         // of close, and the last child, the texts, fills what remains.
         DockPanel.SetDock(icon, Dock.Left);
-        grid.Children.Add(icon);
+        dock.Children.Add(icon);
 
         var close = new Button
         {
@@ -110,7 +110,7 @@ public sealed class BannerPresenter
         };
         close.Click += (_, _) => Dismiss();
         DockPanel.SetDock(close, Dock.Right);
-        grid.Children.Add(close);
+        dock.Children.Add(close);
 
         if (banner.Button is { } label)
         {
@@ -128,7 +128,7 @@ public sealed class BannerPresenter
             // The action runs before the toast fades; with no Action the button only dismisses.
             act.Click += (_, _) => { banner.Action?.Invoke(); Dismiss(); };
             DockPanel.SetDock(act, Dock.Right);
-            grid.Children.Add(act);
+            dock.Children.Add(act);
         }
 
         var texts = new StackPanel { VerticalAlignment = VerticalAlignment.Center };
@@ -154,7 +154,7 @@ public sealed class BannerPresenter
             MaxHeight = DetailLineHeight * banner.DetailLines,
             Margin = new Thickness(0, 2, 0, 0)
         });
-        grid.Children.Add(texts);
+        dock.Children.Add(texts);
 
         // The outer margin of 10 leaves room inside the transparent window so the drop shadow is
         // not cut off.
@@ -166,7 +166,7 @@ public sealed class BannerPresenter
             CornerRadius = new CornerRadius(14),
             Padding = new Thickness(14, Margin, 14, Margin),
             Margin = new Thickness(10),
-            Child = grid,
+            Child = dock,
             Effect = new DropShadowEffect { BlurRadius = 18, ShadowDepth = 3, Opacity = 0.2, Color = Colors.Black }
         };
     }

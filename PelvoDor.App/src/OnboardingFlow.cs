@@ -192,10 +192,10 @@ public sealed class OnboardingFlow : Observable, IDisposable
         get
         {
             var transcription = library.ConnectionStatus;
-            var ai = library.SummaryConnectionStatus;
-            return transcription is null && ai is null
+            var summary = library.SummaryConnectionStatus;
+            return transcription is null && summary is null
                 ? L.T("Other server takes any OpenAI-compatible API. Models and language can be changed later in Settings.")
-                : L.T("Transcription: {0}  Summaries: {1}", transcription ?? "…", ai ?? "…");
+                : L.T("Transcription: {0}  Summaries: {1}", transcription ?? "…", summary ?? "…");
         }
     }
 
@@ -302,10 +302,10 @@ public sealed class OnboardingFlow : Observable, IDisposable
 
     private static void Keep(IAIServiceSettings saved, ServiceDraft draft)
     {
-        var saverPreset = saved.ServicePreset(draft.Purpose);
+        var savedPreset = saved.ServicePreset(draft.Purpose);
         // Typed server text is kept only for a preset without its own server. A preset with a
         // fixed server leaves the draft's server empty.
-        draft.Fill(saverPreset, saverPreset.Server is null ? saved.Server : "", saved.ApiKey);
+        draft.Fill(savedPreset, savedPreset.Server is null ? saved.Server : "", saved.ApiKey);
     }
 
     /// <summary>

@@ -39,7 +39,7 @@ public sealed class PlayerModel : Observable, IDisposable
 
     private PlaybackSource? player;
     private AudioOutput? output;
-    private CancellationTokenSource? loadTask;
+    private CancellationTokenSource? loadCancellation;
     private string? file;
     private int ticks;
 
@@ -128,26 +128,26 @@ public sealed class PlayerModel : Observable, IDisposable
     }
 
     /// <summary>Replaces whatever is loaded. Prepares and starts playback paused, at the start.</summary>
-    public void Load(string url)
+    public void Load(string path)
     {
         // Cancels any earlier load first, so its late result is thrown away rather than installed.
         Unload();
-        if (!File.Exists(url))
+        if (!File.Exists(path))
         {
             // Set after Unload, which clears Failure. IsPreparing stays false.
             Failure = L.T("The audio file is missing.");
             return;
         }
         IsPreparing = true;
-        file = url;
-        loadTask = new CancellationTokenSource();
-        _ = LoadAsync(url, loadTask.Token);
+        file = path;
+        loadCancellation = new CancellationTokenSource();
+        _ = LoadAsync(path, loadCancellation.Token);
     }
 
     public void Unload()
     {
-        loadTask?.Cancel();
-        loadTask = null;
+        loadCancellation?.Cancel();
+        loadCancellation = null;
         StopTimer();
         output?.Dispose();
         output = null;
@@ -201,9 +201,9 @@ public sealed class PlayerModel : Observable, IDisposable
 
     public void Dispose() => Unload();
 
-    private async Task LoadAsync(string url, CancellationToken cancellation)
+    private async Task LoadAsync(string path, CancellationToken cancellation)
     {
-        var opened = await Task.Run(() => Open(url));
+        var opened = await Task.Run(() => Open(path));
         // Replaced or unloaded meanwhile: nobody else holds this source, so it is disposed here.
         if (cancellation.IsCancellationRequested)
         {
@@ -229,21 +229,21 @@ public sealed class PlayerModel : Observable, IDisposable
         Duration = opened.Duration;
         // Playable before the waveform is done; peaks fill in afterwards.
         IsPreparing = false;
-        var loading = await Task.Run(() => Waveform.Peaks(url, WaveformBins, cancellation,
+        var loading = await Task.Run(() => Waveform.Peaks(path, WaveformBins, cancellation,
             partial => dispatcher.BeginInvoke(() => { if (!cancellation.IsCancellationRequested) Peaks = partial; })));
         if (!cancellation.IsCancellationRequested)
             Peaks = loading;
     }
 
-    private PlaybackSource? Open(string url)
+    private PlaybackSource? Open(string path)
     {
         try
         {
-            return new PlaybackSource(url);
+            return new PlaybackSource(path);
         }
         catch (Exception error) when (error is OggOpusException or IOException or UnauthorizedAccessException)
         {
-            log.Write($"could not open {Path.GetFileName(url)} for playback: {Log.Describe(error)}");
+            log.Write($"could not open {Path.GetFileName(path)} for playback: {Log.Describe(error)}");
             return null;
         }
     }
