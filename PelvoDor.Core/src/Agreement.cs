@@ -120,7 +120,7 @@ public sealed record Agreement
         var parts = day.Split('-', StringSplitOptions.RemoveEmptyEntries).Select(Strings.Integer).ToList();
         // Exactly three numeric parts are needed, so "2026-06-29" gives 2026, 6 and 29. Empty
         // parts are dropped, so "2026--06-29" is read the same way.
-        return parts is [{ } year, { } month, { } day2] ? LocalCalendar.Current.Date(year, month, day2) : null;
+        return parts is [{ } year, { } month, { } dayOfMonth] ? LocalCalendar.Current.Date(year, month, dayOfMonth) : null;
     }
 
     /// <summary>Two o'clock is the 840th minute of the day.</summary>

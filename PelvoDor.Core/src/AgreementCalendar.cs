@@ -72,7 +72,7 @@ public static class AgreementCalendar
     {
         if (agreement.Start is not { } startDate || agreement.End is not { } endDate)
             return null;
-        string[] start_and_end = agreement.IsAllDay
+        string[] startAndEnd = agreement.IsAllDay
             ? ["DTSTART;VALUE=DATE:" + CompactDay(startDate), "DTEND;VALUE=DATE:" + CompactDay(endDate)]
             : ["DTSTART:" + DateText.CompactUTC(startDate), "DTEND:" + DateText.CompactUTC(endDate)];
         var offset = agreement.AlarmOffset();
@@ -88,7 +88,7 @@ public static class AgreementCalendar
             "UID:" + (uid ?? Guid.NewGuid().ToString().ToUpperInvariant()) + "@recorder.lanvovex.example",
             "DTSTAMP:" + DateText.CompactUTC(now ?? DateTimeOffset.UtcNow),
         ];
-        lines.AddRange(start_and_end);
+        lines.AddRange(startAndEnd);
         lines.Add("SUMMARY:" + IcsEscaped(agreement.Title));
         lines.Add("DESCRIPTION:" + IcsEscaped(notes));
         lines.Add("BEGIN:VALARM");
@@ -123,7 +123,7 @@ public static class AgreementCalendar
         const int limit = 75;
         List<string> chunks = [];
         StringBuilder current = new();
-        var current_octets = 0;
+        var currentOctets = 0;
         var textElements = StringInfo.GetTextElementEnumerator(line);
         while (textElements.MoveNext())
         {
@@ -133,14 +133,14 @@ public static class AgreementCalendar
             // for 74 octets.
             var allowed = chunks.Count == 0 ? limit : limit - 1;
             // The line breaks before the element that would overflow, so no element is ever split.
-            if (current_octets + octets > allowed)
+            if (currentOctets + octets > allowed)
             {
                 chunks.Add(current.ToString());
                 current.Clear();
-                current_octets = 0;
+                currentOctets = 0;
             }
             current.Append(element);
-            current_octets += octets;
+            currentOctets += octets;
         }
         // The last chunk is always added, so an empty line still gives one (empty) line.
         chunks.Add(current.ToString());

@@ -71,11 +71,11 @@ public static class ArchiveCalendar
     {
         var first = StartOfMonth(month);
         var days = DateTime.DaysInMonth(first.Year, first.Month);
-        var first_weekday = firstWeekday ?? CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek;
+        var weekStart = firstWeekday ?? CultureInfo.CurrentCulture.DateTimeFormat.FirstDayOfWeek;
         // Counts the cells from the previous month before the 1st. A month starting on Wednesday
         // (3) with a Monday (1) start gives (3-1+7)%7 = 2. The +7 keeps the result from going
         // negative: Sunday (0) with a Monday start gives 6.
-        var leading = (((int)first.DayOfWeek - (int)first_weekday) + 7) % 7;
+        var leading = (((int)first.DayOfWeek - (int)weekStart) + 7) % 7;
         // Rounds up to whole weeks, so 2 leading cells plus 31 days gives 35 cells. The total is
         // always between 28 and 42.
         var total = (int)Math.Ceiling((leading + days) / 7.0) * 7;

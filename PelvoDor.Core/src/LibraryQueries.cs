@@ -134,13 +134,13 @@ public static partial class LibraryQueries
         // OfType drops any null the projection yields, so a filtered recording can produce no row;
         // order otherwise follows filteredRecordings, not hit rank.
         return filteredRecordings
-            .Select(recording => view(recording, snippets))
+            .Select(recording => ResultFor(recording, snippets))
             .OfType<SearchResult>()
             .ToList();
 
         // A recording without a transcript hit is kept when its own text holds every word, ignoring
         // case and accents, as the transcript search does.
-        SearchResult? view(Recording recording, Dictionary<long, string> snippets)
+        SearchResult? ResultFor(Recording recording, Dictionary<long, string> snippets)
         {
             if (snippets.TryGetValue(recording.RowID, out var snippet))
             {

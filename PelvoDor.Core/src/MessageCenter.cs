@@ -80,12 +80,12 @@ public sealed class MessageCenter
         this.time = time ?? TimeProvider.System;
 
         var cache = settings.GetString(CacheKey);
-        if (cache is not null && JsonRead.Object(cache) is { } object1)
+        if (cache is not null && JsonRead.Object(cache) is { } cached)
         {
             try
             {
-                messages = Decoded(object1);
-                etag = JsonRead.Str(object1, "etag");
+                messages = Decoded(cached);
+                etag = JsonRead.Str(cached, "etag");
             }
             catch (FormatException)
             {

@@ -56,7 +56,7 @@ public static class ModelList
 
         // A body that isn't an object, or has no "data", gives a 200 with no names. Items without
         // a string "id" are dropped.
-        var answer = JsonRead.Object(reply.Body) is { } object1 ? JsonRead.Objs(object1, "data") : null;
+        var answer = JsonRead.Object(reply.Body) is { } document ? JsonRead.Objs(document, "data") : null;
         answer ??= [];
         return new ListedModels(
             reply.Status,
