@@ -227,8 +227,7 @@ public sealed class AgentCommands
             bool? flag = JsonRead.Flag(arguments, "enabled");
             if (!flag.HasValue)
                 throw new CommandFailure("Pass enabled: true or false.");
-            bool enabled = flag.GetValueOrDefault();
-            recorder.AutoRecord = enabled;
+            recorder.AutoRecord = flag.GetValueOrDefault();
             return Status();
         }
         case "list_recordings":

@@ -162,8 +162,8 @@ internal static class JsonRead
                 return false;
             case JsonValueKind.Number:
                 // 1 and 1.0 both read as true. 2 or 0.5 read as null.
-                if (node.GetDouble() == (double)1) { return true; }
-                if (node.GetDouble() == (double)0) { return false; }
+                if (node.GetDouble() == 1) { return true; }
+                if (node.GetDouble() == 0) { return false; }
                 return null;
             default:
                 return null;

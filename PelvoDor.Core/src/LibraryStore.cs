@@ -42,7 +42,7 @@ public sealed partial class LibraryStore : IDisposable
     /// ReloadRecordings, so a caller's reference stays consistent.
     /// </summary>
     public IReadOnlyList<Recording> Recordings =>
-        Locked(() => (IReadOnlyList<Recording>)recordings);
+        Locked(() => recordings);
 
     /// <summary>
     /// Copies are made under the lock so callers can iterate them without holding it.

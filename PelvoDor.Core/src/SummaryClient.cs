@@ -26,7 +26,6 @@ public sealed class SummaryClient(SummarySettings settings, AppHttp http, AppVer
     {
         label ??= segment => segment.Channel == TranscriptChannel.Me ? "Me" : "Them";
 
-        int charLimit = TranscriptCharacterLimit;
         IEnumerable<string> lines = segments.Select(delegate(TranscriptSegment segment)
         {
             // The cast drops fractions and minutes are not wrapped into hours: 125.7 s gives
@@ -35,11 +34,11 @@ public sealed class SummaryClient(SummarySettings settings, AppHttp http, AppVer
             return string.Create(CultureInfo.InvariantCulture, $"[{cuedAt / 60}:{cuedAt % 60:00}] {label(segment)}: {segment.Text}");
         });
         string transcript = string.Join("\n", lines);
-        if (transcript.Length > charLimit)
+        if (transcript.Length > TranscriptCharacterLimit)
         {
             // Keeps the end of the transcript, not the start, and may cut through the first kept
             // line. A 300,010-character transcript loses its first 10 characters.
-            transcript = transcript[^charLimit..];
+            transcript = transcript[^TranscriptCharacterLimit..];
         }
 
         AIPresetAPI api = Api;
@@ -312,7 +311,7 @@ public sealed class SummaryClient(SummarySettings settings, AppHttp http, AppVer
     /// Non-string items and blank strings are skipped.
     /// </summary>
     private static IEnumerable<string> TextItems(JsonElement? value) =>
-        from raw in JsonRead.AsItems(value).Select(item => JsonRead.AsString(item) as string) where raw is not null let item = raw.Trim() where item.Length > 0 select item;
+        from raw in JsonRead.AsItems(value).Select(item => JsonRead.AsString(item)) where raw is not null let item = raw.Trim() where item.Length > 0 select item;
 
     private static IEnumerable<JsonElement> Objects(JsonElement? value) =>
         from item in JsonRead.AsItems(value) where item.ValueKind == JsonValueKind.Object select item;
@@ -487,7 +486,7 @@ public sealed class SummaryClient(SummarySettings settings, AppHttp http, AppVer
     {
         var seen = new HashSet<string>();
         return ValueList.ToValueList(tags
-            .Select(tag => new string(tag.Prefix(24).TrimCharacters(character => character == '#' || character.IsWhitespace())))
+            .Select(tag => tag.Prefix(24).TrimCharacters(character => character == '#' || character.IsWhitespace()))
             .Where(tag => tag.Length > 0 && seen.Add(tag.Lowercased()))
             .Take(3)
         );
