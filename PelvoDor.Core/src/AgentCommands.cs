@@ -441,10 +441,10 @@ public sealed class AgentCommands
     {
         // The id arrives as a JSON number and is truncated toward zero, so 12.9 looks up recording
         // 12. A recording whose file is missing is reported as not found.
-        double num = (JsonRead.Num(arguments, "id") ?? throw new CommandFailure("Pass the recording id."));
-        long value = (long)num;
-        if (!(library.Recording(value) is Recording result) || result.FileMissing)
-            throw new CommandFailure(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"No recording with id {value}."));
+        double number = (JsonRead.Num(arguments, "id") ?? throw new CommandFailure("Pass the recording id."));
+        long id = (long)number;
+        if (!(library.Recording(id) is Recording result) || result.FileMissing)
+            throw new CommandFailure(string.Create(System.Globalization.CultureInfo.InvariantCulture, $"No recording with id {id}."));
         return result;
     }
     private Dictionary<string, object> Describe(Recording recording)

@@ -192,14 +192,14 @@ public sealed record Recording
 
     /// The zero-based speaker number a label names ("Speaker n", or "Them" when there is a single speaker),
     /// `null` if it names none.
-    public int? SpeakerNumber(string forLabel)
+    public int? SpeakerNumber(string label)
     {
         // With no speaker list, no label resolves, not even "Them".
         if (Speakers is not { } speakers)
         {
             return null;
         }
-        var normalised = Strings.Lowercased(Strings.TrimWhitespaces(forLabel));
+        var normalised = Strings.Lowercased(Strings.TrimWhitespaces(label));
         // Mirrors the single-speaker fallback in SpeakerLabel and ExportLabel.
         if (normalised == "them" && speakers.Count == 1)
         {

@@ -86,8 +86,8 @@ public sealed class TranscriptionClient
         double? hint = null;
         while (true)
         {
-            double? at = PollDelay(polls);
-            if (at is null)
+            double? delay = PollDelay(polls);
+            if (delay is null)
             {
                 // The job is cancelled before the error is raised, so the server stops working on
                 // an answer nobody will read.
@@ -97,7 +97,7 @@ public sealed class TranscriptionClient
             // The server's hint can only lengthen a wait, never shorten it below the schedule. The
             // hint is replaced after every running poll, so a round without one drops back to the
             // schedule.
-            await Task.Delay(TimeSpan.FromSeconds(Math.Max(at.Value, hint ?? 0)), time, cancellation)
+            await Task.Delay(TimeSpan.FromSeconds(Math.Max(delay.Value, hint ?? 0)), time, cancellation)
                 .ConfigureAwait(false);
             polls++;
             switch (await PollAsync(job.Id, cancellation).ConfigureAwait(false))
