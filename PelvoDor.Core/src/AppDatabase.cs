@@ -272,7 +272,7 @@ public sealed class AppDatabase : IDisposable
                 {
                     throw new SqliteException(
                         $"Migration \"{identifier}\" left a foreign key violation in {violations.GetString(0)}.",
-                        19 /* SQLITE_CONSTRAINT */);
+                        SQLitePCL.raw.SQLITE_CONSTRAINT);
                 }
             }
 
