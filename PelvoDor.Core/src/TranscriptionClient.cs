@@ -339,8 +339,8 @@ public sealed class TranscriptionClient
         protected override bool TryComputeLength(out long length)
         {
             // The declared length must equal what SerializeToStreamAsync writes: head, file, then
-            // tail, in that order. The tail is always 52 bytes: 4 + "pelvodor-" (8) + 36 GUID
-            // characters + 4. So a 300-byte head and a 1,000,000-byte file give 1,000,352.
+            // tail, in that order. The tail is always 53 bytes: 4 + "pelvodor-" (9) + 36 GUID
+            // characters + 4. So a 300-byte head and a 1,000,000-byte file give 1,000,353.
             length = head.Length + fileLength + tail.Length;
             return true;
         }
@@ -508,7 +508,7 @@ public sealed class TranscriptionClient
         {
             fields["language"] = Settings.Language;
         }
-        // "pelvodor-" plus an upper-case GUID is 44 characters, within the 70 that multipart
+        // "pelvodor-" plus an upper-case GUID is 45 characters, within the 70 that multipart
         // boundaries allow.
         string boundary = "pelvodor-" + Guid.NewGuid().ToString().ToUpperInvariant();
         using var request = new HttpRequestMessage(HttpMethod.Post, url)
