@@ -103,10 +103,8 @@ public sealed record AIPreset(
 		IEnumerable<AIPurpose> purposes,
 		AIPresetPlace place)
 	{
-		var serving = new List<AIPreset>();
-		serving.AddRange(All.Where(preset =>
-			preset.Place == place && purposes.All(preset.Serves)));
-		return serving.AsReadOnly();
+		return All.Where(preset =>
+			preset.Place == place && purposes.All(preset.Serves)).ToList().AsReadOnly();
 	}
 
 	static readonly string[] LocalHosts = ["localhost", "127.0.0.1", "::1"];

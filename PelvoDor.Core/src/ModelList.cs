@@ -74,12 +74,10 @@ public static class ModelList
                 ? !NotForChat.Any(hint => id.Contains(hint, StringComparison.Ordinal))
                 : SpeechHints.Any(hint => id.Contains(hint, StringComparison.Ordinal));
         }).ToList();
-        var list = new List<string>();
         // If the filter leaves nothing, every name is offered instead. Distinct compares exactly,
         // so names that differ only in case both stay.
-        list.AddRange((wanted.Count > 0 ? wanted : names).Distinct().Order(
-            Comparer<string>.Create(Strings.LocalizedStandardCompare)));
-        return list;
+        return (wanted.Count > 0 ? wanted : names).Distinct().Order(
+            Comparer<string>.Create(Strings.LocalizedStandardCompare)).ToList();
     }
 
     /// <summary>

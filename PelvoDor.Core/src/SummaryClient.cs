@@ -26,7 +26,7 @@ public sealed class SummaryClient(SummarySettings settings, AppHttp http, AppVer
     {
         label ??= segment => segment.Channel == TranscriptChannel.Me ? "Me" : "Them";
 
-        IEnumerable<string> lines = segments.Select(delegate(TranscriptSegment segment)
+        IEnumerable<string> lines = segments.Select(segment =>
         {
             // The cast drops fractions and minutes are not wrapped into hours: 125.7 s gives
             // "[2:05]" and 3725 s gives "[62:05]".

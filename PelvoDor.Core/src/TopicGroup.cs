@@ -57,13 +57,9 @@ public static class TopicGroup
 			return new[] { new TopicGroup<TItem>("", null, entries) };
 		}
 
-		var groups = new List<TopicGroup<TItem>>();
-		groups.AddRange(
-			order.Select(key =>
+		return order.Select(key =>
 				new TopicGroup<TItem>(key, names[key].Length == 0 ? L.T("Other") : names[key], buckets[key])
-			)
-		);
-		return groups;
+			).ToList();
 	}
 }
 

@@ -15,9 +15,7 @@ public static class TranscriptSearch
     {
         string trimmed = query.Trim();
         if (trimmed.Length == 0) return [];
-        var result = new List<TranscriptMatch>();
-        result.AddRange(segments.SelectMany((segment, index) => Ranges(trimmed, segment.Text).Select(range => new TranscriptMatch(index, range.Start, range.Length))));
-        return result;
+        return segments.SelectMany((segment, index) => Ranges(trimmed, segment.Text).Select(range => new TranscriptMatch(index, range.Start, range.Length))).ToList();
     }
 
     public static IReadOnlyList<(int Start, int Length)> Ranges(string query, string text)
